@@ -102,7 +102,11 @@ namespace Microsoft.Office.Interop.PowerPoint
             foreach (var name in names)
             {
                 using var s = zip.CreateEntry(name).Open();
-                if (xml.TryGetValue(name, out var doc)) doc.Save(s, SaveOptions.DisableFormatting);
+                if (xml.TryGetValue(name, out var doc))
+                {
+                    using var w = new StreamWriter(s, new System.Text.UTF8Encoding(false));
+                    doc.Save(w, SaveOptions.DisableFormatting);
+                }
                 else s.Write(bytes[name]);
             }
         }
@@ -117,6 +121,19 @@ namespace Microsoft.Office.Interop.PowerPoint
                 xml[name] = doc = XDocument.Load(ms);
             }
             return doc;
+        }
+
+        /// <summary>A binary part, typed by its extension (e.g. mp3 as audio/mpeg).</summary>
+        internal void AddPart(string name, byte[] data, string extension)
+        {
+            names.Add(name);
+            bytes[name] = data;
+            XNamespace ct = "http://schemas.openxmlformats.org/package/2006/content-types";
+            var types = Part("[Content_Types].xml").Root;
+            if (!types.Elements(ct + "Default").Any(d => ((string)d.Attribute("Extension")).ToLowerInvariant() == extension))
+            {
+                types.AddFirst(new XElement(ct + "Default", new XAttribute("Extension", extension), new XAttribute("ContentType", extension == "mp3" ? "audio/mpeg" : "audio/" + extension)));
+            }
         }
 
         internal void AddPart(string name, XDocument doc, string contentType)
@@ -149,7 +166,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             return string.Join("/", segments);
         }
 
-        internal void AddRelation(string from, string to, string type)
+        internal string AddRelation(string from, string to, string type)
         {
             var relsName = RelsName(from);
             if (!Exists(relsName))
@@ -160,8 +177,9 @@ namespace Microsoft.Office.Interop.PowerPoint
             var root = Part(relsName).Root;
             string id = "rId" + (root.Elements().Count() + 1);
             while (root.Elements().Any(r => (string)r.Attribute("Id") == id)) id += "a";
-            root.Add(new XElement(Rel + "Relationship", new XAttribute("Id", id), new XAttribute("Type", RelType + type),
+            root.Add(new XElement(Rel + "Relationship", new XAttribute("Id", id), new XAttribute("Type", type.Contains("://") ? type : RelType + type),
                 new XAttribute("Target", "/" + to)));
+            return id;
         }
     }
 
@@ -194,7 +212,7 @@ namespace Microsoft.Office.Interop.PowerPoint
             this.part = part;
         }
 
-        public Shapes Shapes => new Shapes(pres.Part(part).Root);
+        public Shapes Shapes => new Shapes(pres.Part(part).Root, pres: pres, part: part);
 
         /// <summary>The notes page; a slide with no notes part has no placeholders until one is added.</summary>
         public SlideRange NotesPage => new SlideRange(this);
@@ -240,11 +258,15 @@ namespace Microsoft.Office.Interop.PowerPoint
     {
         readonly XElement root;
         readonly Slide notesOf;
+        readonly Presentation pres;
+        readonly string part;
 
-        internal Shapes(XElement root, Slide notesOf = null)
+        internal Shapes(XElement root, Slide notesOf = null, Presentation pres = null, string part = null)
         {
             this.root = root;
             this.notesOf = notesOf;
+            this.pres = pres;
+            this.part = part;
         }
 
         XElement Tree => root.Element(Presentation.P + "cSld").Element(Presentation.P + "spTree");
@@ -278,6 +300,32 @@ namespace Microsoft.Office.Interop.PowerPoint
                     new XElement(Presentation.A + "ext", new XAttribute("cx", (long)((EndX - BeginX) * 12700)), new XAttribute("cy", (long)((EndY - BeginY) * 12700))))));
             Tree.Add(line);
             return new Shape(line);
+        }
+
+        /// <summary>Embeds a sound file in the deck and puts its icon on the slide.</summary>
+        public Shape AddMediaObject2(string FileName, MsoTriState LinkToFile, MsoTriState SaveWithDocument, float Left, float Top, float Width, float Height)
+        {
+            XNamespace P = Presentation.P, A = Presentation.A, R = Presentation.R;
+            string ext = Path.GetExtension(FileName).ToLowerInvariant();
+            int n = 1;
+            while (pres.Exists("ppt/media/media" + n + ext)) n++;
+            string media = "ppt/media/media" + n + ext;
+            pres.AddPart(media, File.ReadAllBytes(FileName), ext.TrimStart('.'));
+            string link = pres.AddRelation(part, media, "audio");
+            string embed = pres.AddRelation(part, media, "http://schemas.microsoft.com/office/2007/relationships/media");
+            int id = Tree.Descendants(P + "cNvPr").Select(c => (int)c.Attribute("id")).DefaultIfEmpty(1).Max() + 1;
+            XNamespace p14 = "http://schemas.microsoft.com/office/powerpoint/2010/main";
+            var pic = new XElement(P + "pic",
+                new XElement(P + "nvPicPr", new XElement(P + "cNvPr", new XAttribute("id", id), new XAttribute("name", Path.GetFileName(FileName))), new XElement(P + "cNvPicPr"),
+                    new XElement(P + "nvPr", new XElement(A + "audioFile", new XAttribute(R + "link", link)),
+                        new XElement(P + "extLst", new XElement(P + "ext", new XAttribute("uri", "{DAA4B4D4-6D71-4841-9C94-3DA1FC1BBB5E}"),
+                            new XElement(p14 + "media", new XAttribute(XNamespace.Xmlns + "p14", p14), new XAttribute(R + "embed", embed)))))),
+                new XElement(P + "blipFill"),
+                new XElement(P + "spPr", new XElement(A + "xfrm",
+                    new XElement(A + "off", new XAttribute("x", (long)(Left * 12700)), new XAttribute("y", (long)(Top * 12700))),
+                    new XElement(A + "ext", new XAttribute("cx", (long)(Width * 12700)), new XAttribute("cy", (long)(Height * 12700))))));
+            Tree.Add(pic);
+            return new Shape(pic);
         }
     }
 
