@@ -87,7 +87,7 @@ namespace POPCORN
             
             var services = new ServiceCollection();
             services.AddWpfBlazorWebView();
-            services.AddSingleton<ResourceService>();
+            services.AddSingleton(ResourceService.Current);
             services.AddSingleton<WindowStateService>();
             services.AddSingleton<Microsoft.AspNetCore.Components.Web.IErrorBoundaryLogger, MyErrorBoundaryLogger>();
             services.AddBlazorStrap();

@@ -235,6 +235,13 @@ namespace POPCORN
         }
 
         /// <summary>
+        /// ログ出力：INFO/WARN/ERROR (message with the exception, as the callers write it)
+        /// </summary>
+        public void Info(string str, Exception ex) { Info(str + ErrorMessage(ex)); }
+        public void Warn(string str, Exception ex) { Warn(str + ErrorMessage(ex)); }
+        public void Error(string str, Exception ex) { Error(str + ErrorMessage(ex)); }
+
+        /// <summary>
         /// ログ出力：DEBUG
         /// </summary>
         /// <param name="format"></param>

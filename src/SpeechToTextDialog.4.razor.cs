@@ -9,7 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using static Global;
+using static POPCORN.Global;
 using System.Text;
 using System.Runtime.ExceptionServices;
 using System.Windows;
