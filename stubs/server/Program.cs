@@ -13,7 +13,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using QRCoder;
 
-namespace POPCORN.StubServer
+namespace POPCORN.Server
 {
     public class Account
     {
