@@ -1,5 +1,4 @@
 using Xunit;
-using System.Diagnostics;
 using System.Net;
 using System.Security.Authentication;
 using Newtonsoft.Json;
@@ -15,13 +14,6 @@ namespace POPCORN.Tests
         {
             this.server = server;
             server.SignIn();
-        }
-
-        static void Ffmpeg(string arguments)
-        {
-            using var process = Process.Start("ffmpeg", "-v error -y " + arguments);
-            process.WaitForExit();
-            Assert.Equal(0, process.ExitCode);
         }
 
         [Fact]
@@ -90,18 +82,17 @@ namespace POPCORN.Tests
         [Fact]
         public void TextToSpeechWritesAudio()
         {
-            var mp3 = Path.Combine(Directory.CreateTempSubdirectory().FullName, "test_0001.mp3");
+            var mp3 = Path.Combine(TestSetup.NewDir(), "test_0001.mp3");
             Auth.DownloadTextToSpeech(new Dictionary<string, string> { { "text", new string('a', 30) }, { "use_ssml", "0" }, { "speed", "1.0" } }, mp3);
             Assert.InRange(double.Parse(FFMpeg.GetDuration(mp3), System.Globalization.CultureInfo.InvariantCulture), 2.8, 3.3);
         }
 
         [Fact]
-        public void UploadedVideoIsListed()
+        public async Task UploadedVideoIsListed()
         {
-            var dir = Directory.CreateTempSubdirectory().FullName;
-            var mp4 = Path.Combine(dir, "lesson.mp4");
+            var dir = TestSetup.NewDir();
+            var mp4 = TestSetup.MakeClip(dir, "lesson.mp4", 1);
             var vtt = Path.Combine(dir, "lesson.vtt");
-            Ffmpeg($"-f lavfi -i color=c=blue:s=64x64:d=1 -pix_fmt yuv420p \"{mp4}\"");
             File.WriteAllText(vtt, "WEBVTT\n\n00:00.000 --> 00:01.000\nhello\n");
             var guid = Guid.NewGuid().ToString("N");
 
@@ -110,7 +101,7 @@ namespace POPCORN.Tests
 
             var video = new MyApiRequest().GetVideos().Single(v => v.Guid == guid);
             Assert.Equal("Lesson 1", video.Name);
-            Assert.Equal(File.ReadAllBytes(mp4), WebRequestResponse.httpClient.GetByteArrayAsync(server.Url + video.VideoUrl).Result);
+            Assert.Equal(File.ReadAllBytes(mp4), await WebRequestResponse.httpClient.GetByteArrayAsync(server.Url + video.VideoUrl));
         }
     }
 }

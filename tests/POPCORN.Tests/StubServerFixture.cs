@@ -9,8 +9,8 @@ namespace POPCORN.Tests
     /// <summary>
     /// The stand-in POPCORN server hosted in this process on 127.0.0.1 (free port), with one account
     /// holding every "_available" right and use_translation, signed in through Auth as Login does.
-    /// Auth and MyApiRequest.ApiAddr are static, so test classes using it join the "StubServer"
-    /// collection and run one at a time: [Collection("StubServer")] and a constructor parameter.
+    /// Test classes using it join the "StubServer" collection: [Collection("StubServer")] and a
+    /// StubServerFixture constructor parameter; one server serves them all.
     /// </summary>
     public class StubServerFixture : IDisposable
     {
@@ -24,7 +24,7 @@ namespace POPCORN.Tests
             App = StubServer.Build(new[]
             {
                 "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning",
-                "--DataDir", Directory.CreateTempSubdirectory("popcorn-server-").FullName,
+                "--DataDir", TestSetup.NewDir(),
             });
             var rights = typeof(AuthResponse).GetProperties().Select(p => p.GetCustomAttribute<JsonPropertyAttribute>()?.PropertyName)
                 .Where(name => name != null && (name.EndsWith("_available") || name == "use_translation"));
