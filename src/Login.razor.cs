@@ -1,9 +1,7 @@
 using BlazorStrap;
-using Log4NetLib;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using POPCORN.Controllers;
 using log4net;
 using System;
 using System.Net;

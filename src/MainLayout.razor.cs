@@ -10,7 +10,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using Microsoft.Win32;
 using static POPCORN.ConfirmDialog;
-using static POPCORN.Extensions.JsInvoke;
 using static POPCORN.Global;
 using static POPCORN.LoggerImpl;
 using static POPCORN.MyFile;

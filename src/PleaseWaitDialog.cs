@@ -112,5 +112,40 @@ namespace POPCORN
             StateHasChanged();
             await JS.InvokeVoidAsync("showIfClosed", pleaseWaitDialog);
         }
+
+        /// <summary>
+        /// Share of the job done, in percent; a job sets 0 when it starts.
+        /// </summary>
+        public int Percentage { get; set; }
+
+        /// <summary>
+        /// Opens the dialog as it stands, keeping the body and the cancel button a ShowAsync of
+        /// the running job has set.
+        /// </summary>
+        public async Task Show()
+        {
+            shown = true;
+            StateHasChanged();
+            await JS.InvokeVoidAsync("showIfClosed", pleaseWaitDialog);
+        }
+
+        /// <summary>
+        /// Closes the dialog; callers on the UI thread or in a cancel action don't wait for it.
+        /// </summary>
+        public async void HideDialogs()
+        {
+            await CloseAsync();
+        }
+
+        /// <summary>
+        /// Shows the dialog with a cancel button and runs the work while it is open. The work
+        /// watches Canceled and closes the dialog itself; the result is default(T).
+        /// </summary>
+        public async Task<T> ShowDialogAsync<T>(Func<Task> work)
+        {
+            await ShowAsync(() => { });
+            await work();
+            return default;
+        }
     }
 }
