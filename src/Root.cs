@@ -85,7 +85,8 @@ namespace POPCORN {
     }
 
     protected override void OnInitialized() {
-
+      // Auth.RaiseLoginForm (a lost session found while converting) opens the login here.
+      Auth.LoginForm += RefreshSessionAsync;
       base.OnInitialized();
     }
     // Root からデコレートしたビューの再レンダリング指示

@@ -40,6 +40,7 @@ namespace POPCORN
         private OKDialog okDialog { get; set; }
 
         public UploadScormDialog uploadScormDialog { get; set; }
+        public FormatDocumentDialog formatDocumentDialog { get; set; }
 
         /// <summary>
         /// True while a tool dialog is open. It drives the fieldset and the guard at the top of
@@ -165,6 +166,8 @@ namespace POPCORN
                     {
                         AddToolButton(row, 88, () => ShowAITextEditorDialog(null, null, 0, null, 0, null, null),
                             ToolImage("/images/text_editor.svg"), ToolLabel(Properties.Resources.MainMenuTextGeneratorTool));
+                        AddToolButton(row, 91, ShowFormatDocumentDialog,
+                            ToolImage("/images/text_editor.svg"), ToolLabel(Properties.Resources.MainMenuFormatText));
                     }
                 }));
                 builder.CloseComponent();
@@ -298,6 +301,8 @@ namespace POPCORN
             builder.AddAttribute(335, "closeAction", (Action)Enable);
             builder.AddAttribute(336, "clearSessionAction", (Action)clearSession);
             builder.AddAttribute(337, "editorAction", new Action<string, string, int, string, int, string, string>(ShowAITextEditorDialog));
+            // The realtime dialog hands its text on to translation too.
+            builder.AddAttribute(337, "translateAction", new Action<string, string, string, string>(ShowTranslationDocumentDialog));
             builder.AddComponentReferenceCapture(338, value => realtimeSttDialog = (RealtimeSTTDialog)value);
             builder.CloseComponent();
             builder.AddMarkupContent(339, "\n");
@@ -328,6 +333,16 @@ namespace POPCORN
             builder.AddAttribute(355, "OnClose", (Action)Enable);
             builder.AddAttribute(356, "clearSessionAction", (Action)clearSession);
             builder.AddComponentReferenceCapture(357, value => uploadScormDialog = (UploadScormDialog)value);
+            builder.CloseComponent();
+            builder.AddMarkupContent(358, "\n");
+
+            // The format dialog hands its text on to the AI editor's summary.
+            builder.OpenComponent<FormatDocumentDialog>(359);
+            builder.AddAttribute(360, "root", root);
+            builder.AddAttribute(361, "closeAction", (Action)Enable);
+            builder.AddAttribute(362, "clearSessionAction", (Action)clearSession);
+            builder.AddAttribute(363, "summaryAction", new Action<string, string, int>((lang, text, count) => ShowAITextEditorDialog(lang, text, count, "summarize")));
+            builder.AddComponentReferenceCapture(364, value => formatDocumentDialog = (FormatDocumentDialog)value);
             builder.CloseComponent();
         }
 
@@ -499,7 +514,35 @@ namespace POPCORN
                 Global.Log.Error(ex);
             }
 
-            aiTextEditorDialog.ShowAsync(lang, text, count, type, 0, null, null);
+            // The question settings chosen in the speech dialogs go on with the text.
+            aiTextEditorDialog.ShowAsync(lang, text, count, type, count2, format, difficulty);
+        }
+
+        public void ShowFormatDocumentDialog()
+        {
+            if (disabled)
+                return;
+
+            disabled = true;
+            root.NotOnSession = true;
+            root.RefreshState();
+
+            try
+            {
+                checkSession();
+            }
+            catch (Exception ex)
+            {
+                if (!Auth.HasActiveSession)
+                {
+                    clearSession();
+                    ShowSessionErrorDialog();
+                    return;
+                }
+                Global.Log.Error(ex);
+            }
+
+            formatDocumentDialog.ShowAsync(null, null);
         }
 
         public void ShowCompressMovieDialog()
