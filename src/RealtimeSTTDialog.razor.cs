@@ -374,10 +374,10 @@ namespace POPCORN
                 }
                 if (Auth.IsPayPerUse || Auth.CanUseSTTUnlimited)
                 {
-                    // maxhour holds the whole limit value, so maxmin evaluates to 0 and the
-                    // minutes always show as "00".
-                    int maxhour = appInfo.SpeechToTextMaxTime;
-                    int maxmin = (appInfo.SpeechToTextMaxTime - maxhour) * 60;
+                    // Mended: the used time (fractional hours) is shown, as in SpeechToTextDialog;
+                    // it showed the limit. For example 2.05 gives 2 hours and "03" minutes.
+                    int maxhour = (int)appInfo.SpeechToTextUsedTime;
+                    int maxmin = (int)((appInfo.SpeechToTextUsedTime - maxhour) * 60);
                     // Minutes are padded to two digits, so 5 becomes "05".
                     string hour_min = string.Format(Resources.CommonHourFormat, maxhour, maxmin.ToString().PadLeft(2, '0'));
                     // "XX" is replaced by the current month as two digits and "YY" by the
@@ -1837,6 +1837,12 @@ namespace POPCORN
                 AddToolbarItem(builder, 50, enabled, ConfirmBulletPoints, BulletPointsIcon, Resources.TextGeneratorMakeBulletPoints);
                 AddToolbarItem(builder, 60, enabled, ConfirmCreateQA, CreateQAIcon, Resources.TextGeneratorCreateQA);
                 AddToolbarItem(builder, 70, enabled, ConfirmMakeQuestion, MakeQuestionIcon, Resources.TextGeneratorCreateQuestion);
+            }
+            // Mended: the translate hand-off (ConfirmTranslateText -> translateAction) had no item;
+            // shown as in SpeechToTextDialog, when Auth.CanTranslateDocument allows it.
+            if (Auth.CanTranslateDocument)
+            {
+                AddToolbarItem(builder, 80, enabled, ConfirmTranslateText, null, Resources.Translate);
             }
         }
 

@@ -155,6 +155,8 @@ namespace POPCORN.Server
                 }
                 sessions[account.Key] = session;
                 var reply = new Dictionary<string, object> { ["result_code"] = 0, ["error_message"] = "", ["api_key"] = session.ApiKey, ["user_name"] = account.UserName ?? account.LoginName };
+                // The Google credential RealtimeSTTDialog builds its speech channel from (the speech stand-in sends nothing on it).
+                reply["google_json"] = JsonSerializer.Serialize(new { type = "authorized_user", client_id = account.Key, client_secret = Sign(session.ApiKey, "google"), refresh_token = session.ApiKey });
                 foreach (var right in account.Rights)
                 {
                     reply[right.Key] = right.Value;
