@@ -20,6 +20,8 @@ using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.JSInterop;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
+// Mended: NAudio's window-callback WaveIn is not served (NAudio.WinForms); WaveInEvent has the same DeviceCount/GetCapabilities.
+using WaveIn = NAudio.Wave.WaveInEvent;
 using POPCORN.Properties;
 
 namespace POPCORN
