@@ -103,6 +103,12 @@ namespace POPCORN.Server
                 var path = Path.Combine(dataDir, Path.GetFileName(name));
                 return File.Exists(path) ? Results.File(path, ContentType(path)) : Results.NotFound();
             });
+            // Pages the program opens in the browser as /direct/{api key}?to=<page>, signed in by the key:
+            // the speech-to-text dictionary (what dict_convert replaces); other pages by redirect.
+            app.MapGet("/direct/{key}", (string key, string to) => !sessions.Values.Any(s => s.ApiKey == key) ? Results.Unauthorized()
+                : to.StartsWith("/admin/s2t_dictionaries") ? Results.Content("<table>" + string.Concat(config.GetSection("Dictionary").GetChildren()
+                    .Select(e => $"<tr><td>{System.Net.WebUtility.HtmlEncode(e.Key)}</td><td>{System.Net.WebUtility.HtmlEncode(e.Value)}</td></tr>")) + "</table>", "text/html; charset=utf-8")
+                : Results.Redirect(to));
 
             var api = app.MapGroup("/api");
             api.AddEndpointFilter(async (fc, next) =>
