@@ -103,6 +103,12 @@ namespace POPCORN.Server
                 var path = Path.Combine(dataDir, Path.GetFileName(name));
                 return File.Exists(path) ? Results.File(path, ContentType(path)) : Results.NotFound();
             });
+            // Pages the program opens in the browser as /direct/{api key}?to=<page>, signed in by the key:
+            // the speech-to-text dictionary (what dict_convert replaces); other pages by redirect.
+            app.MapGet("/direct/{key}", (string key, string to) => !sessions.Values.Any(s => s.ApiKey == key) ? Results.Unauthorized()
+                : to.StartsWith("/admin/s2t_dictionaries") ? Results.Content("<table>" + string.Concat(config.GetSection("Dictionary").GetChildren()
+                    .Select(e => $"<tr><td>{System.Net.WebUtility.HtmlEncode(e.Key)}</td><td>{System.Net.WebUtility.HtmlEncode(e.Value)}</td></tr>")) + "</table>", "text/html; charset=utf-8")
+                : Results.Redirect(to));
 
             var api = app.MapGroup("/api");
             api.AddEndpointFilter(async (fc, next) =>
@@ -155,6 +161,8 @@ namespace POPCORN.Server
                 }
                 sessions[account.Key] = session;
                 var reply = new Dictionary<string, object> { ["result_code"] = 0, ["error_message"] = "", ["api_key"] = session.ApiKey, ["user_name"] = account.UserName ?? account.LoginName };
+                // The Google credential RealtimeSTTDialog builds its speech channel from (the speech stand-in sends nothing on it).
+                reply["google_json"] = JsonSerializer.Serialize(new { type = "authorized_user", client_id = account.Key, client_secret = Sign(session.ApiKey, "google"), refresh_token = session.ApiKey });
                 foreach (var right in account.Rights)
                 {
                     reply[right.Key] = right.Value;
