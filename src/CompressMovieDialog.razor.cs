@@ -13,13 +13,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using POPCORN.Models.Frontend;
-using JCLassets.Dialogs;
-using js = POPCORN.JsClasses;
-using AppDepsInstaller;
-using static AppDepsInstaller.PC;
 using Microsoft.Win32;
-using JCLassets.Log;
 using System.ComponentModel;
 
 namespace POPCORN
@@ -992,6 +986,8 @@ namespace POPCORN
                         throw (task.Exception.InnerException);
                     }
                 }
+                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                if (task.IsFaulted) throw task.Exception.InnerException;
 
                 // One output opens directly with its default shell application. Several outputs
                 // open the output folder in Explorer instead. A shell failure is logged and

@@ -547,8 +547,9 @@ namespace POPCORN
             // A blank saved name keeps the resource default from the field initializer.
             if (!string.IsNullOrWhiteSpace(POPCORN.Properties.Settings.Default.ExtractOutputName))
                 OutputName = POPCORN.Properties.Settings.Default.ExtractOutputName;
-            if (!string.IsNullOrWhiteSpace(MovieSource) && File.Exists(MovieSource))
-                MovieSource = MovieSource;
+            // Mend: assigned MovieSource to itself; the saved source is meant, so the last source comes back.
+            if (!string.IsNullOrWhiteSpace(POPCORN.Properties.Settings.Default.ExtractMovieSource) && File.Exists(POPCORN.Properties.Settings.Default.ExtractMovieSource))
+                MovieSource = POPCORN.Properties.Settings.Default.ExtractMovieSource;
             DestDir = POPCORN.Properties.Settings.Default.ExtractMovieDestFolderPath;
             // A blank saved folder, or one that no longer exists, falls back to Documents.
             if (string.IsNullOrWhiteSpace(DestDir) || !Directory.Exists(DestDir))
@@ -713,6 +714,8 @@ namespace POPCORN
                         throw task.Exception.InnerException;
                     }
                 }
+                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                if (task.IsFaulted) throw task.Exception.InnerException;
                 // As in ShowPleaseWaitDialog, the returned Task is awaited, so the wait dialog is
                 // closed before the completion prompt appears.
                 await System.Windows.Application.Current.Dispatcher.Invoke(async () =>

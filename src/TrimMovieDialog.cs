@@ -1224,6 +1224,8 @@ namespace POPCORN
 						throw exec.Exception!.InnerException!;
 					}
 				}
+				// Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+				if (exec.IsFaulted) throw exec.Exception!.InnerException!;
 				// このタスクの処理からは直接PleaseWaitDialogやOKダイアログを操作しないこと
 
 				// Success: Close wait, show open dialog

@@ -441,6 +441,8 @@ namespace POPCORN
                         throw task.Exception.InnerException;
                     }
                 }
+                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                if (task.IsFaulted) throw task.Exception.InnerException;
                 Directory.Delete(temp_path, true);
 
 
