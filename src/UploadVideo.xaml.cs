@@ -1,21 +1,16 @@
 using System;
-using POPCORN.Components.Dialog;
 using System.IO;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Documents;
 using BlazorStrap;
-using POPCORN.Controls;
-using POPCORN.Pages;
 using Microsoft.JSInterop;
 using Microsoft.WindowsAPICodePack.Shell;
 using System.Windows.Controls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using System.Windows.Threading;
-using static POPCORN.Python;
-using Root = POPCORN.Pages.Root;
 
 namespace POPCORN
 {

@@ -431,6 +431,7 @@ namespace POPCORN.Properties
         public static string TranslateDocEngineError3 => ResourceManager.GetString("TranslateDocEngineError3", resourceCulture);
         public static string TranslateDocMerge => ResourceManager.GetString("TranslateDocMerge", resourceCulture);
         public static string TranslateDocNoOutputFile => ResourceManager.GetString("TranslateDocNoOutputFile", resourceCulture);
+        public static string TranslateDocResult => ResourceManager.GetString("TranslateDocResult", resourceCulture);
         public static string TranslateDocTargetLang => ResourceManager.GetString("TranslateDocTargetLang", resourceCulture);
         public static string TranslateDocTimes => ResourceManager.GetString("TranslateDocTimes", resourceCulture);
         public static string TranslateDocUploadFile => ResourceManager.GetString("TranslateDocUploadFile", resourceCulture);
