@@ -1020,7 +1020,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
         // Invoke returns the Task from ShowAsync on the UI thread, and that Task is awaited here.
         await Application.Current.Dispatcher.Invoke(() =>
         {
-            pleaseWaitDialog.SetBody(str + "...", isImage: false);
+            pleaseWaitDialog.SetBody(str + "...", IsGoogle: false);
             return pleaseWaitDialog.ShowAsync(cancelAction);
         });
     }
@@ -1179,10 +1179,11 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
         {
             _progressString = value;
             // The setter may be called from conversion threads, so the dialog update is marshalled
-            // to the UI dispatcher.
-            Application.Current.Dispatcher.Invoke(() =>
+            // to the UI dispatcher. Mended: through the component's own (the same UI thread in
+            // the program), so the engines that report here run without WPF.
+            InvokeAsync(() =>
             {
-                pleaseWaitDialog.SetBody(_progressString, isImage: false);
+                pleaseWaitDialog.SetBody(_progressString, IsGoogle: false);
             });
         }
     }

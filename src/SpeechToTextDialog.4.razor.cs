@@ -30,38 +30,9 @@ namespace POPCORN
         OKDialogProps okDialogProps { get; set; } = new OKDialogProps();
         ConfirmDialogProps confirmDialogProps { get; set; } = new ConfirmDialogProps();
 
-        private BlazorStrap.BSModal bsModal { get; set; }
-        private ConfirmSummarizeDialog confirmSummarizeDialog { get; set; }
-        private ConfirmBulletPointsDialog confirmBulletPointsDialog { get; set; }
-        private ConfirmMakeQuestionDialog confirmMakeQuestionDialog { get; set; }
-        private ConfirmCreateQADialog confirmCreateQADialog { get; set; }
-        private ConfirmTranslationDialog confirmTranslationDialog { get; set; }
-        private CancellationTokenSource cts;
-        private CancellationToken token;
+        // The repeats of .3's and .1's members that stood here are gone: .3's copies stay (its
+        // parameters are the ones ToolIndex passes).
         private string _progressString = "";
-        /// <summary>
-        /// One random folder per dialog instance. Each conversion's finally block deletes it.
-        /// </summary>
-        public string TempDirName { get; } = Path.Combine(CommonTasks.TempFolder, Path.GetRandomFileName());
-
-        public string selectedSoundFile { get; set; }
-        public string selectedTextFile { get; set; }
-        /// <summary>
-        /// A language tag with region. The shortening in ConvertToText splits on '-'.
-        /// </summary>
-        public string sourceLang { get; set; } = "ja-JP";
-        public string pdfPassword { get; set; } = "";
-        private string outputText { get; set; } = "";
-        private bool setPunctuation { get; set; } = false;
-        private bool useAI { get; set; } = false;
-        public Root root { get; set; }
-        public Action closeAction { get; set; }
-        /// <summary>
-        /// Arguments are language, text, count, mode, second count, format and difficulty. Modes
-        /// that don't use a slot pass 0 or null.
-        /// </summary>
-        public Action<string, string, int, string, int, string, string> editorAction { get; set; }
-        public Action<string, string, string, string> translateAction { get; set; }
 
         /// <summary>
         /// Runs the whole speech job: ffmpeg converts the source to a mono audio file, a background
@@ -149,7 +120,8 @@ namespace POPCORN
                     {
                         try
                         {
-                            await ResourceService.ConvertToTextTask(destFilePath, temp, language, enable_punctuation, token);
+                            // Joined: the engines in .5 (ResourceService.ConvertToTextTask exists nowhere).
+                            result = await ExecuteConversionAudio(language, temp, total, enable_punctuation);
                         }
                         catch (WebException ex)
                         {
@@ -290,25 +262,7 @@ namespace POPCORN
                         // The dictionary step only runs with punctuation on. Its language codes
                         // differ from the tags: ja→JA, en→EN, zh→CH. Any other language is passed
                         // as the full sourceLang tag.
-                        if (setPunctuation && useDictionary)
-                        {
-                            if (language.StartsWith("ja"))
-                            {
-                                language = "JA";
-                            }
-                            else if (language.StartsWith("en"))
-                            {
-                                language = "EN";
-                            }
-                            else if (language.StartsWith("zh"))
-                            {
-                                language = "CH";
-                            }
-                            if (!string.IsNullOrEmpty(result))
-                            {
-                                result = Auth.DictionaryConvert(language, result);
-                            }
-                        }
+                        result = ConvertByDictionary(language, result);
                         if (!string.IsNullOrEmpty(result))
                         {
                             // Breaks the line after each sentence end. Every '.' matches, so "a.b"
@@ -346,13 +300,41 @@ namespace POPCORN
                     {
                         pleaseWaitDialog.Canceled = true;
                     });
+                    await ShowResult(succeed, result);
                 }
             });
         }
 
         /// <summary>
+        /// The dictionary step of ConvertToText, moved out of its finally unchanged.
+        /// </summary>
+        private string ConvertByDictionary(string language, string result)
+        {
+            if (setPunctuation && useDictionary)
+            {
+                if (language.StartsWith("ja"))
+                {
+                    language = "JA";
+                }
+                else if (language.StartsWith("en"))
+                {
+                    language = "EN";
+                }
+                else if (language.StartsWith("zh"))
+                {
+                    language = "CH";
+                }
+                if (!string.IsNullOrEmpty(result))
+                {
+                    result = Auth.DictionaryConvert(language, result);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
         /// Copies the image to TempDirName, keeping its extension, and sends it with the source
-        /// language. Unlike ConvertToText, there is no billing, dictionary or text-file write here.
+        /// language. Unlike ConvertToText, there is no billing or dictionary here.
         /// </summary>
         public async void ConvertImageToText()
         {
@@ -386,7 +368,8 @@ namespace POPCORN
                     {
                         try
                         {
-                            await ResourceService.ConvertImageToTextTask(destFilePath, temp, language, false, token);
+                            // Joined: .6's ImageToText, now in .9 (ResourceService.ConvertImageToTextTask exists nowhere).
+                            result = await ImageToText(language, temp);
                         }
                         catch (WebException ex)
                         {
@@ -475,6 +458,10 @@ namespace POPCORN
                 }
                 finally
                 {
+                    if (succeed)
+                    {
+                        result = SaveText(result);
+                    }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
                     {
@@ -485,6 +472,7 @@ namespace POPCORN
                     {
                         pleaseWaitDialog.Canceled = true;
                     });
+                    await ShowResult(succeed, result);
                 }
             });
         }
@@ -523,7 +511,8 @@ namespace POPCORN
                     {
                         try
                         {
-                            await ResourceService.ConvertPdfToTextTask(destFilePath, temp, pass, false, token);
+                            // Joined: the call .7 made (ResourceService.ConvertPdfToTextTask exists nowhere).
+                            result = Auth.UploadPdfToText(pass, temp);
                         }
                         catch (WebException ex)
                         {
@@ -612,6 +601,10 @@ namespace POPCORN
                 }
                 finally
                 {
+                    if (succeed)
+                    {
+                        result = SaveText(result);
+                    }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
                     {
@@ -622,13 +615,14 @@ namespace POPCORN
                     {
                         pleaseWaitDialog.Canceled = true;
                     });
+                    await ShowResult(succeed, result);
                 }
             });
         }
 
         /// <summary>
-        /// Same flow as ConvertPdfToText. It differs only in passing true as the fourth argument of
-        /// ConvertPdfToTextTask.
+        /// Same flow as ConvertPdfToText. It differs only in the job it runs: .8's Start, which
+        /// reads the pages as images.
         /// </summary>
         public async void ConvertPdfImageToText()
         {
@@ -660,9 +654,8 @@ namespace POPCORN
                     {
                         try
                         {
-                            // The fourth argument is true here and false in ConvertPdfToText; it
-                            // is the only difference between the two calls.
-                            await ResourceService.ConvertPdfToTextTask(destFilePath, temp, pass, true, token);
+                            // Joined: .8's Start, now in .9.
+                            result = await Start(pass, language, temp);
                         }
                         catch (WebException ex)
                         {
@@ -751,6 +744,10 @@ namespace POPCORN
                 }
                 finally
                 {
+                    if (succeed)
+                    {
+                        result = SaveText(result);
+                    }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
                     {
@@ -761,6 +758,7 @@ namespace POPCORN
                     {
                         pleaseWaitDialog.Canceled = true;
                     });
+                    await ShowResult(succeed, result);
                 }
             });
         }

@@ -23,12 +23,12 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
     /// <summary>
     /// Picks one of three paths: Speech SDK continuous recognition when setPunctuation is set, an
     /// uploaded AI job when useAI is set, or otherwise upload and download. total is the length in
-    /// seconds used as the progress denominator.
+    /// seconds used as the progress denominator. Mended to return the text and let errors through
+    /// to ConvertToText (.4), which holds the one wait dialog, cancel and clean-up of the job.
     /// </summary>
-    async Task ExecuteConversionAudio(string language, string temp, double total, bool enable_punctuation)
+    async Task<string> ExecuteConversionAudio(string language, string temp, double total, bool enable_punctuation)
     {
-        // Filled by whichever path runs. On failure it may hold partial text, which still reaches
-        // outputText.
+        // Filled by whichever path runs and returned.
         string result = "";
         bool succeed=false;
 
@@ -360,28 +360,11 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                     }
                 }
             }
-            // Reached only when the chosen path finishes without throwing. This gates the
-            // completion dialog below.
             succeed = true;
-        }
-        catch (System.Net.WebException webex)
-        {
-            Global.Log.Info("WebException: " + webex.ToString());
-            // A timeout gets a localized message. Other web errors show the full exception text.
-            if (webex.Status == System.Net.WebExceptionStatus.Timeout)
-            {
-                Global.Log.Info("Timeout: " + webex.ToString());
-                MessageBox.Show(POPCORN.Properties.Resources.TerjemahanErrorTimeout, POPCORN.Properties.Resources.TerjemahanSilenceIsSkipped, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
-            else
-            {
-                MessageBox.Show(webex.ToString(), POPCORN.Properties.Resources.DialogNotifyError, MessageBoxButton.OK, MessageBoxImage.Error);
-            }
         }
         catch (Exception ex)
         {
             Global.Log.Info(ex.ToString());
-            MessageBox.Show(ex.Message, POPCORN.Properties.Resources.DialogNotifyError, MessageBoxButton.OK, MessageBoxImage.Error);
 
             // A failure may come from an expired session. The session is cleared only when Auth
             // reports none is active.
@@ -389,37 +372,10 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
             {
                 clearSessionAction.Invoke();
             }
+            throw;
         }
-
-        try
-        {
-            // Account information is refreshed after both success and failure. A refresh error is
-            // dropped apart from the session check.
-            appInfo = Auth.GetAppInfo();
-        }
-        catch
-        {
-            if (Auth.HasActiveSession == false)
-            {
-                clearSessionAction.Invoke();
-            }
-        }
-
-        // Assigned even after a failure, so the output may be empty or partial.
-        outputText = result;
-
-        if (succeed == true)
-        {
-            // The wait dialog is closed before the confirmation is shown. This happens only on
-            // success.
-            await pleaseWaitDialog.CloseAsync();
-
-            okDialogProps = new OKDialogProps();
-            okDialogProps.IconClass = OKDialogProps.IconClassInfo;
-            okDialogProps.Title = POPCORN.Properties.Resources.SpeechToTextConvertVideo;
-            okDialogProps.Body = POPCORN.Properties.Resources.SpeechToTextCompleteConversion;
-            StateHasChanged();
-            okDialog.Show();
-        }
+        // The account refresh, outputText and the completion dialog that followed here are done
+        // once for every job by ShowResult (.9).
+        return result;
     }
 }
