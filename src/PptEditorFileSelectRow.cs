@@ -39,6 +39,9 @@ namespace POPCORN
         public bool SaveButtonEnabled { get; set; }
         [Parameter]
         public EventCallback<bool> SaveButtonEnabledChanged { get; set; }
+        // Mend: the Save button had no click handler; the screen hands it that deck's save (SavePPT / SavePPTDest).
+        [Parameter]
+        public Action SaveAction { get; set; }
 
         private bool duplicatingBlocks { get; set; }
 
@@ -96,6 +99,7 @@ namespace POPCORN
                     col.AddAttribute(33, "style", "height: 33px;width: 100%;");
                     col.AddAttribute(34, "Color", BSColor.Primary);
                     col.AddAttribute(35, "ChildContent", (RenderFragment)(content => content.AddContent(36, Resources.CommonSave)));
+                    col.AddAttribute(37, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, SaveAction));
                     col.CloseComponent();
                 }
             }));

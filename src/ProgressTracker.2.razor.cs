@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Office.Core;
 using System;
 using System.Windows;

@@ -20,12 +20,6 @@ namespace POPCORN
 {
     public partial class ProgressTracker : ComponentBase
     {
-        /// <summary>
-        /// This flag is set back to false when the save dialog is cancelled or the wait dialog's
-        /// cancel is pressed.
-        /// </summary>
-        bool duplicatingBlocks = false; // ボタン二回押し防止フラグ
-
         private PowerPointToMovie powerPointToMovie;
         private CancellationTokenSource cts;
         private CancellationToken token;
@@ -39,11 +33,7 @@ namespace POPCORN
         private const string htmlStateConverting = "converting";
         private const string htmlStateFinished = "finished";
 
-        MyPowerPoint SelectedPowerPoint;
         // Translateがオフの場合は　SelectedPowerPoint==SelectedPowerPointDest　になる。
-
-        MyPowerPoint _SelectedPowerPointDest;
-
         /// <summary>
         /// When ShouldTranslate is off, both get and set go to SelectedPowerPoint, so a write here
         /// replaces the source file. Changing ShouldTranslate changes which field is read; nothing
@@ -465,10 +455,8 @@ namespace POPCORN
                     // method returns while the dialog is still shown.
                     _ = Task.Run(async () =>
                     {
-                        await Task.Run(() =>
-                        {
-                            ConvertToHtml(SelectedPPTFilePath, outputFileName, false, DisplayNote);
-                        });
+                        // Mend: the run goes through the completion step of ProgressTracker.cs (move, usage, upload or completion dialog).
+                        await ConvertPowerPointToHTML(input_path, tmpOutputFileName);
                     });
 
                     return;
@@ -485,9 +473,12 @@ namespace POPCORN
                  pleaseWaitDialog.HideDialogs();
              });
 
+            // Mend: the video path never built powerPointToMovie before Generate (ProgressTracker.6 shows the call),
+            // and the run goes through the completion step of ProgressTracker.cs.
+            powerPointToMovie = new PowerPointToMovie(input_path, outputFileName, IsMovieOutput, tmpTranslatedPowerpointOutputFileName, null, vttAlign, VttFileName, EmbedSubtitle && !AddVttNo, subtitleSize);
             _ = Task.Run(() =>
             {
-                _Convert(false);
+                ConvertPowerPointToVideo();
             });
         }
 

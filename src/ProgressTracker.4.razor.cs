@@ -1,7 +1,6 @@
 using log4net;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using POPCORN.Controls;
 using POPCORN.Properties;
 using System;
 using System.Threading.Tasks;
@@ -14,14 +13,6 @@ namespace POPCORN
         #region Properties
 
         #region [resharper] Restyle C# code suggestions
-
-        private string _SelectedPPTFilePathDest;
-
-        /// <summary>
-        /// 選択された PowerPoint オブジェクト
-        /// </summary>
-        MyPowerPoint SelectedPowerPoint;
-        private MyPowerPoint _SelectedPowerPointDest;
 
         private async void InsertProsodyRate()
         {
@@ -328,7 +319,6 @@ namespace POPCORN
         /// One flag is shared by SavePPT and SavePPTDest, so while either save is in progress, both
         /// methods return at once.
         /// </summary>
-        bool duplicatingBlocks = false;
         private async void SavePPT()
         {
             if (duplicatingBlocks) { return; }

@@ -33,17 +33,17 @@ namespace POPCORN.Properties
         public string SSMLRate { get => (string)this[nameof(SSMLRate)]; set => this[nameof(SSMLRate)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("soft")]
         public string SSMLVolume { get => (string)this[nameof(SSMLVolume)]; set => this[nameof(SSMLVolume)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("500")]
         public string SSMLBreakMsec { get => (string)this[nameof(SSMLBreakMsec)]; set => this[nameof(SSMLBreakMsec)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("2")]
         public string SSMLPitchPlus { get => (string)this[nameof(SSMLPitchPlus)]; set => this[nameof(SSMLPitchPlus)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("2")]
         public string SSMLPitchMinus { get => (string)this[nameof(SSMLPitchMinus)]; set => this[nameof(SSMLPitchMinus)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string EmotionType { get => (string)this[nameof(EmotionType)]; set => this[nameof(EmotionType)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string EmotionLevel { get => (string)this[nameof(EmotionLevel)]; set => this[nameof(EmotionLevel)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("ja-JP-NanamiNeural")]
         public string PowerPointToMovieVoiceType { get => (string)this[nameof(PowerPointToMovieVoiceType)]; set => this[nameof(PowerPointToMovieVoiceType)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string PowerPointToMovieVoiceType2 { get => (string)this[nameof(PowerPointToMovieVoiceType2)]; set => this[nameof(PowerPointToMovieVoiceType2)] = value; }
@@ -61,11 +61,11 @@ namespace POPCORN.Properties
         public string PowerPointToMovieVoiceType8 { get => (string)this[nameof(PowerPointToMovieVoiceType8)]; set => this[nameof(PowerPointToMovieVoiceType8)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("1")]
         public double PowerPointToMovieSpeed { get => (double)this[nameof(PowerPointToMovieSpeed)]; set => this[nameof(PowerPointToMovieSpeed)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("0")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("100")]
         public int PowerPointToMovieSpeedR { get => (int)this[nameof(PowerPointToMovieSpeedR)]; set => this[nameof(PowerPointToMovieSpeedR)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("0")]
         public double PowerPointToMoviePitch { get => (double)this[nameof(PowerPointToMoviePitch)]; set => this[nameof(PowerPointToMoviePitch)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("0")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("100")]
         public int PowerPointToMoviePitchR { get => (int)this[nameof(PowerPointToMoviePitchR)]; set => this[nameof(PowerPointToMoviePitchR)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string FormPPtoMovieToDir { get => (string)this[nameof(FormPPtoMovieToDir)]; set => this[nameof(FormPPtoMovieToDir)] = value; }
@@ -87,13 +87,13 @@ namespace POPCORN.Properties
         public int PowerPointToMovieFramerate { get => (int)this[nameof(PowerPointToMovieFramerate)]; set => this[nameof(PowerPointToMovieFramerate)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("True")]
         public bool FormPPtoMovieAutoSlideChecked { get => (bool)this[nameof(FormPPtoMovieAutoSlideChecked)]; set => this[nameof(FormPPtoMovieAutoSlideChecked)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("mp4")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue(".mp4")]
         public string PowerPointToMovieOutputFormat { get => (string)this[nameof(PowerPointToMovieOutputFormat)]; set => this[nameof(PowerPointToMovieOutputFormat)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("False")]
         public bool PowerPointToMovieOutFrame { get => (bool)this[nameof(PowerPointToMovieOutFrame)]; set => this[nameof(PowerPointToMovieOutFrame)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("False")]
         public bool PowerPointToMovieDisplayNote { get => (bool)this[nameof(PowerPointToMovieDisplayNote)]; set => this[nameof(PowerPointToMovieDisplayNote)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("bottom")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("center")]
         public string VttAlign { get => (string)this[nameof(VttAlign)]; set => this[nameof(VttAlign)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("False")]
         public bool EmbedSubtitle { get => (bool)this[nameof(EmbedSubtitle)]; set => this[nameof(EmbedSubtitle)] = value; }
