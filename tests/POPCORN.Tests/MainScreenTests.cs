@@ -22,8 +22,7 @@ namespace POPCORN.Tests
             Services.AddSingleton<WindowStateService>();
             var root = new Root { confirmAppExitDialog = Render<ConfirmAppExitDialog>().Instance };
             cut = Render<ProgressTracker>(p => p.Add(c => c.root, root));
-            deck = (string)typeof(PowerPointToMovieTests).GetMethod("MakeDeck", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { new[] { "Hello world", "Second slide." } });
+            deck = PowerPointToMovieTests.MakeDeck("Hello world", "Second slide.");
         }
 
         /// <summary>Chooses the deck as PPTFileSelectRow does once the file dialog returns it.</summary>

@@ -24,7 +24,7 @@ namespace POPCORN.Tests
         }
 
         /// <summary>A minimal .pptx: 16:9 slides, each with a notes page holding one note.</summary>
-        static string MakeDeck(params string[] notes)
+        internal static string MakeDeck(params string[] notes)
         {
             const string ns = "xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\" xmlns:p=\"http://schemas.openxmlformats.org/presentationml/2006/main\"";
             const string rels = "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">";
