@@ -4,7 +4,6 @@ using Xunit;
 
 namespace POPCORN.Tests
 {
-    // Login and MainLayout take Root, so these come into the build with it (see POPCORN.Tests.csproj).
     public partial class ShellTests
     {
         // Login's OK asks the server whether the account already has a session; one made by an

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace POPCORN.Tests
 {
-    // The dialogs take Root, so these come into the build with it (see POPCORN.Tests.csproj).
     public partial class TranslationAndUploadTests
     {
         // A document goes up, is translated on the server and comes down to the file picked.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace POPCORN.Tests
 {
-    /// <summary>The video tool dialogs as ToolIndex renders and opens them; they take Root, so they come in with it (issue 11).</summary>
+    /// <summary>The video tool dialogs as ToolIndex renders and opens them.</summary>
     public class VideoToolDialogsTests : BunitContext
     {
         public VideoToolDialogsTests()
