@@ -28,11 +28,10 @@ namespace POPCORN
         private static List<KeyValuePair<string, string>> Pairs(params string[] labelsAndCodes) =>
             labelsAndCodes.Chunk(2).Select(p => new KeyValuePair<string, string>(p[0], p[1])).ToList();
 
-        public static IEnumerable<KeyValuePair<string, string>> LangListForMainComboBox =>
-            Languages.Select(l => new KeyValuePair<string, string>(l.Label, l.Code));
-
         public static List<KeyValuePair<string, string>> azureTargetLangs { get; } =
             Languages.Select(l => new KeyValuePair<string, string>(l.Label, l.Code)).ToList();
+
+        public static IEnumerable<KeyValuePair<string, string>> LangListForMainComboBox => azureTargetLangs;
 
         public static List<string> enablePunctuationLanguages { get; } = new() { "ja-JP", "en-US", "en-GB", "zh-CN", "fr-FR", "de-DE", "es-ES", "it-IT", "pt-BR" };
 
