@@ -606,17 +606,18 @@ namespace POPCORN
         /// <param name="duration"></param>
         /// <param name="outputWidth"></param>
         /// <param name="outPutHeight"></param>
-        public static void ConvertFromPowerPoint(string jpegPath, string mp3Path, string outputMp4Path, string duration, int outputWidth, int outPutHeight)
+        /// <param name="framerate">出力動画のフレームレート</param>
+        public static void ConvertFromPowerPoint(string jpegPath, string mp3Path, string outputMp4Path, string duration, int outputWidth, int outPutHeight, int framerate)
         {
             var arg = "";
             if (mp3Path == null)
             {
                 //音声がない場合
-                arg = string.Format("-loop 1 -i \"{0}\" -s {3}x{4} -t {1} \"{2}\"", jpegPath, duration.ToString(), outputMp4Path, outputWidth, outPutHeight);
+                arg = string.Format("-loop 1 -i \"{0}\" -s {3}x{4} -r {5} -t {1} \"{2}\"", jpegPath, duration.ToString(), outputMp4Path, outputWidth, outPutHeight, framerate);
             }
             else
             {
-                arg = string.Format("-loop 1 -i \"{0}\" -i \"{1}\" -s {4}x{5} -t {2} \"{3}\"", jpegPath, mp3Path, duration.ToString(), outputMp4Path, outputWidth, outPutHeight);
+                arg = string.Format("-loop 1 -i \"{0}\" -i \"{1}\" -s {4}x{5} -r {6} -t {2} \"{3}\"", jpegPath, mp3Path, duration.ToString(), outputMp4Path, outputWidth, outPutHeight, framerate);
             }
             try
             {

@@ -112,7 +112,7 @@ namespace POPCORN
                 }
                 token.ThrowIfCancellationRequested();
                 var clip = Path.Combine(work, $"clip{i:0000}.mp4");
-                FFMpeg.ConvertFromPowerPoint(Path.Combine(deck.TempDirName, i + ".jpg"), mp3, clip, length.ToString(CultureInfo.InvariantCulture), width, height);
+                FFMpeg.ConvertFromPowerPoint(Path.Combine(deck.TempDirName, i + ".jpg"), mp3, clip, length.ToString(CultureInfo.InvariantCulture), width, height, Settings.Default.PowerPointToMovieFramerate);
                 foreach (var cue in cues)
                 {
                     vtt.Append(++cueNumber).Append(Environment.NewLine)
@@ -173,7 +173,8 @@ namespace POPCORN
 
         /// <summary>
         /// Writes at outputFileName a copy of the deck with each slide's narration embedded. For
-        /// HTML conversion it also leaves slide1.jpg and slide1.png in Global.PowerPointTempPath.
+        /// HTML conversion it also leaves slide1.jpg and slide1.png in Global.PowerPointTempPath,
+        /// and with FormPPtoMovieAutoSlideChecked each narrated slide advances after its narration.
         /// </summary>
         public void EmbedSpeech(CancellationToken token, bool forHtml)
         {
@@ -195,6 +196,12 @@ namespace POPCORN
                     if (mp3 != null)
                     {
                         pptpre.Slides[i].Shapes.AddMediaObject2(mp3, MsoTriState.msoFalse, MsoTriState.msoTrue, 0, 0, 1, 1);
+                        // "Advance the slides automatically": the slide moves on when its narration ends.
+                        if (forHtml && Settings.Default.FormPPtoMovieAutoSlideChecked)
+                        {
+                            pptpre.Slides[i].SlideShowTransition.AdvanceOnTime = MsoTriState.msoTrue;
+                            pptpre.Slides[i].SlideShowTransition.AdvanceTime = (float)seconds;
+                        }
                     }
                 }
                 fullText = string.Join(Environment.NewLine, texts);

@@ -1028,7 +1028,7 @@ namespace POPCORN
                     MsoTriState.msoTrue,
                     MsoTriState.msoFalse));
 
-                string inputTmpFilename = Global.GetPopcornTempFileName("." + System.IO.Path.GetExtension(SelectedPPTFilePathDest));
+                string inputTmpFilename = Global.GetPopcornTempFileName() + "." + System.IO.Path.GetExtension(SelectedPPTFilePathDest);
 
                 //開いたPPTXのパスワードを空に設定
                 pptPresentation.Password = "";

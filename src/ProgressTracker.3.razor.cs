@@ -225,7 +225,7 @@ namespace POPCORN
             }
             else if (CountOf(SelectedSlideNoteDest.Substring(0, selectionStart), new[] { "<p>" }) > CountOf(SelectedSlideNoteDest.Substring(0, selectionStart), new[] { "</p>" }))
             {
-                CommonErrorDialog(Properties.Resources.TestSentenceParagraph.Replace("tag1", Properties.Resources.TestSentence.ToLower()).Replace("Tag2", Properties.Resources.TestParagraph));
+                CommonErrorDialog(Properties.Resources.TestSentenceParagraph.Replace("tag1", Properties.Resources.TestParagraph.ToLower()).Replace("Tag2", Properties.Resources.TestSentence));
                 return;
             }
             else if (SelectedSlideNoteDest.Substring(selectionStart, (selectionEnd - selectionStart)).Length > 0)
@@ -442,7 +442,7 @@ namespace POPCORN
 
                 if (Auth.CanConvertToHtml || Auth.DebugUser)
                 {
-                    var tmpOutputFileName = Global.GetPopcornTempFileName("." + System.IO.Path.GetExtension(outputFileName));
+                    var tmpOutputFileName = Global.GetPopcornTempFileName() + "." + System.IO.Path.GetExtension(outputFileName);
                     // The cancel callback resets the double-press flag, cancels the token and
                     // closes the dialog.
                     await ShowPleaseWaitDialog(Properties.Resources.PPToVideoTranslatingFile, () =>

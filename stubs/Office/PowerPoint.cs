@@ -1,6 +1,7 @@
 // Plain stand-in for Microsoft.Office.Interop.PowerPoint: PowerPoint is a host program, so this
 // works on the .pptx file itself (a zip of XML parts): slides in order, notes text, page size,
-// custom properties, Save/SaveAs. Slide.Export writes a blank image of the asked size.
+// custom properties, Save/SaveAs, a slide's advance on time. Slide.Export writes a blank image of
+// the asked size.
 using System.IO.Compression;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
@@ -240,9 +241,47 @@ namespace Microsoft.Office.Interop.PowerPoint
             return pres.Part(name).Root;
         }
 
+        public SlideShowTransition SlideShowTransition => new SlideShowTransition(pres.Part(part).Root);
+
         /// <summary>Writes a blank (white) PNG of the asked size, whatever the filter name.</summary>
         public void Export(string FileName, string FilterName, int ScaleWidth, int ScaleHeight) =>
             File.WriteAllBytes(FileName, Png.Blank(ScaleWidth, ScaleHeight));
+    }
+
+    /// <summary>The slide's p:transition element; advancing on time is its advTm attribute, in milliseconds.</summary>
+    public class SlideShowTransition
+    {
+        readonly XElement slide;
+
+        internal SlideShowTransition(XElement slide) { this.slide = slide; }
+
+        XElement Transition
+        {
+            get
+            {
+                var P = Presentation.P;
+                var transition = slide.Element(P + "transition");
+                if (transition == null)
+                {
+                    // The schema puts it after cSld and clrMapOvr, before timing and extLst.
+                    transition = new XElement(P + "transition");
+                    var next = slide.Element(P + "timing") ?? slide.Element(P + "extLst");
+                    if (next != null) next.AddBeforeSelf(transition); else slide.Add(transition);
+                }
+                return transition;
+            }
+        }
+
+        public MsoTriState AdvanceOnTime
+        {
+            set => Transition.SetAttributeValue("advTm", value == MsoTriState.msoTrue ? (int?)Transition.Attribute("advTm") ?? 0 : null);
+        }
+
+        /// <summary>Seconds.</summary>
+        public float AdvanceTime
+        {
+            set => Transition.SetAttributeValue("advTm", (int)Math.Round(value * 1000));
+        }
     }
 
     public class SlideRange

@@ -195,7 +195,9 @@ namespace POPCORN.Server
                 });
             });
 
-            // Speech: an mp3 whose length follows the text (0.1 s a character at speed 1).
+            // Speech: an mp3 whose length follows the text (0.1 s a character at speed 1), in the
+            // sound format of the voice's engine: Azure (...Neural) 48 kHz stereo, SpeechCloud
+            // (...DNN) 22,050 Hz mono, Google 24 kHz mono.
             api.MapPost("/voices/speech", (HttpContext ctx) =>
             {
                 var p = P(ctx);
@@ -206,8 +208,10 @@ namespace POPCORN.Server
                 }
                 var speed = double.TryParse(p.GetValueOrDefault("speed"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) && v > 0 ? v : 1;
                 var seconds = Math.Max(0.5, text.Trim().Length * 0.1 / speed);
+                var voice = p.GetValueOrDefault("name") ?? "";
+                var (rate, channels) = voice.EndsWith("Neural") ? (48000, 2) : voice.EndsWith("DNN") ? (22050, 1) : (24000, 1);
                 var name = System.Guid.NewGuid().ToString("N") + ".mp3";
-                Run(config["Ffmpeg"] ?? "ffmpeg", $"-y -f lavfi -i sine=frequency=440:sample_rate=24000:duration={seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)} -ac 1 -b:a 48k \"{Path.Combine(dataDir, name)}\"");
+                Run(config["Ffmpeg"] ?? "ffmpeg", $"-y -f lavfi -i sine=frequency=440:sample_rate={rate}:duration={seconds.ToString(System.Globalization.CultureInfo.InvariantCulture)} -ac {channels} -b:a 48k \"{Path.Combine(dataDir, name)}\"");
                 return Ok(new { url = FileUrl(ctx, name) });
             });
 

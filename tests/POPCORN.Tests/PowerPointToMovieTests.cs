@@ -81,6 +81,53 @@ namespace POPCORN.Tests
         }
 
         [Fact]
+        public void AnEmptySlideNarratedWithAnAzureVoiceKeepsSoundAndPictureInStepAtTheSavedFrameRate()
+        {
+            Settings.Default.PowerPointToMovieOutputFormat = ".mp4";
+            Settings.Default.PowerPointToMovieVoiceType = "en-US-JennyNeural";
+            Settings.Default.PowerPointToMovieFramerate = 10;
+            var output = Path.Combine(TestSetup.NewDir(), "out.mp4");
+            Engine(MakeDeck(notes[0], ""), output).Generate(CancellationToken.None);
+
+            // The picture's frame rate and length, and the length of the sound as it decodes.
+            var picture = FFMpeg.ExecuteProcess(Path.Combine(Path.GetDirectoryName(FFMpeg.FfmpegPath), "ffprobe64.exe"), $"-v error -select_streams v -show_entries stream=r_frame_rate,duration -of csv=p=0 \"{output}\"").Trim().Split(',');
+            var sound = Path.Combine(Path.GetDirectoryName(output), "sound.wav");
+            FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, $"-i \"{output}\" -vn \"{sound}\"");
+            Assert.Equal("10/1", picture[0]);
+            double seconds = double.Parse(picture[1], System.Globalization.CultureInfo.InvariantCulture);
+            Assert.InRange(double.Parse(FFMpeg.GetDuration(sound), System.Globalization.CultureInfo.InvariantCulture) - seconds, -0.1, 0.1);
+            Assert.InRange(seconds, notes[0].Length * 0.1 + 1, notes[0].Length * 0.1 + 1.3);
+        }
+
+        [Fact]
+        public void TwoRunsInARowOfTheZipOutputBothSucceed()
+        {
+            Settings.Default.PowerPointToMovieOutputFormat = ".mp4";
+            var output = Path.Combine(TestSetup.NewDir(), "out.mp4.zip");
+            foreach (var note in new[] { "One.", "Two." })
+            {
+                Engine(MakeDeck(note), output).Generate(CancellationToken.None);
+                using var zip = ZipFile.OpenRead(output);
+                using var vtt = new StreamReader(zip.GetEntry("captions.vtt").Open());
+                Assert.EndsWith(note, vtt.ReadToEnd().Trim());
+            }
+        }
+
+        [Fact]
+        public void TheNarratedDeckForHtmlAdvancesEachNarratedSlideWhenItsNarrationEnds()
+        {
+            Settings.Default.FormPPtoMovieAutoSlideChecked = true;
+            var output = Path.Combine(TestSetup.NewDir(), "voice.pptx");
+            new PowerPointToMovie(MakeDeck(notes[0], ""), output, false, null, null, "", "", false, 0).EmbedSpeech(CancellationToken.None, true);
+
+            using var zip = ZipFile.OpenRead(output);
+            string Slide(int n) { using var r = new StreamReader(zip.GetEntry($"ppt/slides/slide{n}.xml").Open()); return r.ReadToEnd(); }
+            var advance = int.Parse(Regex.Match(Slide(1), "<p:transition advTm=\"(\\d+)\"").Groups[1].Value);
+            Assert.InRange(advance, notes[0].Length * 100 - 100, notes[0].Length * 100 + 300);
+            Assert.DoesNotContain("transition", Slide(2));
+        }
+
+        [Fact]
         public void AScormRunLeavesAZipOfThePageTheVideoAndTheCaptions()
         {
             Settings.Default.PowerPointToMovieOutputFormat = ".scorm.zip";
