@@ -33,7 +33,7 @@ namespace POPCORN
 
         public static IEnumerable<KeyValuePair<string, string>> LangListForMainComboBox => azureTargetLangs;
 
-        public static List<string> enablePunctuationLanguages { get; } = new() { "ja-JP", "en-US", "en-GB", "zh-CN", "fr-FR", "de-DE", "es-ES", "it-IT", "pt-BR" };
+        public static List<string> enablePunctuationLanguages { get; } = new() { "ja", "en", "zh-CN", "fr", "de", "es", "it", "pt" };
 
         public static List<KeyValuePair<string, string>> AITargetLangs { get; } = Pairs(
             "日本語", "ja", "English", "en", "中文 (简体)", "zh", "中文 (繁體)", "zh-TW", "한국어", "ko", "Français", "fr",
