@@ -35,9 +35,7 @@ namespace POPCORN
 
         public static List<string> enablePunctuationLanguages { get; } = new() { "ja", "en", "zh-CN", "fr", "de", "es", "it", "pt" };
 
-        public static List<KeyValuePair<string, string>> AITargetLangs { get; } = Pairs(
-            "日本語", "ja", "English", "en", "中文 (简体)", "zh", "中文 (繁體)", "zh-TW", "한국어", "ko", "Français", "fr",
-            "Deutsch", "de", "Español", "es", "Português", "pt", "Italiano", "it", "Tiếng Việt", "vi");
+        public static List<KeyValuePair<string, string>> AITargetLangs { get; } = azureTargetLangs;
 
         public static List<KeyValuePair<string, string>> deepLSourceLangs { get; } = Pairs(
             "日本語", "JA", "English", "EN", "中文", "ZH", "한국어", "KO", "Français", "FR", "Deutsch", "DE",

@@ -111,9 +111,9 @@ namespace POPCORN.Properties
         public string FormTranslationDocumentDestLang { get => (string)this[nameof(FormTranslationDocumentDestLang)]; set => this[nameof(FormTranslationDocumentDestLang)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string FormTranslationDocumentEngine { get => (string)this[nameof(FormTranslationDocumentEngine)]; set => this[nameof(FormTranslationDocumentEngine)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("ja-JP")]
         public string FormatTextLanguage { get => (string)this[nameof(FormatTextLanguage)]; set => this[nameof(FormatTextLanguage)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("ja-JP")]
         public string SummarizeTextLanguage { get => (string)this[nameof(SummarizeTextLanguage)]; set => this[nameof(SummarizeTextLanguage)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("300")]
         public int SummarizeTextCount { get => (int)this[nameof(SummarizeTextCount)]; set => this[nameof(SummarizeTextCount)] = value; }

@@ -106,5 +106,16 @@ namespace POPCORN.Tests
             root.WaitForAssertion(() => Assert.Contains("[EN-US]", root.FindComponent<TranslationDocumentDialog>().Markup));
             Assert.True(ModalShown<TranslationDocumentDialog>(root));
         }
+
+        // A region tag handed to an AI dialog keeps its language (the editor matches it the same way).
+        [Fact]
+        public void AIDialogKeepsTheLanguageHandedOn()
+        {
+            server.SignIn();
+            var root = Render<Root>();
+            var dialog = root.FindComponent<FormatDocumentDialog>();
+            dialog.InvokeAsync(() => dialog.Instance.ShowAsync(null, "en-US"));
+            dialog.WaitForAssertion(() => Assert.Equal("en-US", dialog.Instance.sourceLang));
+        }
     }
 }

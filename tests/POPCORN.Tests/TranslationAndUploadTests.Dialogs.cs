@@ -34,7 +34,7 @@ namespace POPCORN.Tests
             dialog.WaitForAssertion(() => Assert.Equal("[JA] Hello", dialog.Find("#outputtexttranslation").GetAttribute("value")), TimeSpan.FromSeconds(20));
 
             dialog.InvokeAsync(() => dialog.Instance.ShowAsync("Hello", "en", "ja", "google/gemini-2.5-flash"));
-            dialog.WaitForAssertion(() => Assert.Equal("[ja] Hello", dialog.Find("#outputtexttranslation").GetAttribute("value")), TimeSpan.FromSeconds(20));
+            dialog.WaitForAssertion(() => Assert.Equal("[ja-JP] Hello", dialog.Find("#outputtexttranslation").GetAttribute("value")), TimeSpan.FromSeconds(20));
         }
 
         // Two clips picked in order make a SCORM 1.2 package whose manifest names both chapters.
