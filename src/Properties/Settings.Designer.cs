@@ -129,7 +129,7 @@ namespace POPCORN.Properties
         public string TextEditorQuestionFormat { get => (string)this[nameof(TextEditorQuestionFormat)]; set => this[nameof(TextEditorQuestionFormat)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("normal")]
         public string TextEditorQuestionDifficulty { get => (string)this[nameof(TextEditorQuestionDifficulty)]; set => this[nameof(TextEditorQuestionDifficulty)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("pick_q_a")]
         public string TextEditorQAFormat { get => (string)this[nameof(TextEditorQAFormat)]; set => this[nameof(TextEditorQAFormat)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string SpeechToTextLanguage { get => (string)this[nameof(SpeechToTextLanguage)]; set => this[nameof(SpeechToTextLanguage)] = value; }

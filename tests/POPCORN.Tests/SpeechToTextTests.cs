@@ -117,7 +117,6 @@ namespace POPCORN.Tests
             var settings = Properties.Settings.Default;
             settings.SummarizeTextCount = 300;
             settings.TextEditorBulletPointCount = 5;
-            settings.TextEditorQAFormat = "create_q_a";
             settings.TextEditorQuestionCount = 7;
             settings.TextEditorChoiceCount = 4;
             settings.TextEditorQuestionFormat = "multiple_choice";
@@ -138,7 +137,7 @@ namespace POPCORN.Tests
             var qa = ctx.Render<ConfirmCreateQADialog>(p => p.Add(d => d.inputText, "text").Add(d => d.createQAndAAction, (t, f) => passed = (t, f)));
             await qa.InvokeAsync(qa.Instance.ShowAsync);
             qa.FindAll("button")[0].Click();
-            Assert.Equal(("text", "create_q_a"), passed);
+            Assert.Equal(("text", "pick_q_a"), passed);
 
             var question = ctx.Render<ConfirmMakeQuestionDialog>(p => p.Add(d => d.inputText, "text")
                 .Add(d => d.makeQuestionAction, (t, n, c, f, d) => passed = (t, n, c, f, d)));
