@@ -1214,15 +1214,17 @@ namespace POPCORN
 
                             File.Delete(destFilePath);
                             File.Move(tmpFile, destFilePath);
+                            ShowSaved();
                         }
                     });
                 }
                 else
                 {
                     file_write(outputText, destFilePath);
+                    ShowSaved();
                 }
 
-                Application.Current.Dispatcher.Invoke(() =>
+                void ShowSaved() => Application.Current.Dispatcher.Invoke(() =>
                 {
                     confirmDialogYesNo.Show(new ConfirmDialogProps()
                     {

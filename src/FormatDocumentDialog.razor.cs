@@ -636,15 +636,17 @@ namespace POPCORN
                         file_write(outputText, tempFile);
                         System.IO.File.Delete(destFilePath);
                         System.IO.File.Move(tempFile, destFilePath);
+                        ShowSaved();
                     }
                 });
             }
             else
             {
                 file_write(outputText, destFilePath);
+                ShowSaved();
             }
             // Yes opens the saved file with the system's default handler.
-            System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
+            void ShowSaved() => System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
                 confirmDialogYesNo.Show(new ConfirmDialogProps()
                 {
                     Body = Resources.FormatTextSaveFinished,
