@@ -433,6 +433,7 @@ namespace POPCORN
             this.Valid(this.inputText);
             if (this.errorMessage != null)
             {
+                await pleaseWaitDialog.CloseAsync();
                 ShowCommonErrorDialog(errorMessage);
                 return;
             }
@@ -465,6 +466,7 @@ namespace POPCORN
             this.Valid(text);
             if (this.errorMessage != null)
             {
+                await pleaseWaitDialog.CloseAsync();
                 ShowCommonErrorDialog(errorMessage);
                 return;
             }
