@@ -12,6 +12,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using QRCoder;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Exceptions;
 
 namespace POPCORN.Server
 {
@@ -445,7 +447,7 @@ namespace POPCORN.Server
                 var p = P(ctx);
                 var bytes = ReadUpload(ctx);
                 var passwordResult = PdfPasswordResult(bytes, p.GetValueOrDefault("pdf_password"));
-                return Ok(new { password_result = passwordResult, text = passwordResult == 0 ? string.Join("\n", PdfTexts(bytes)) : "" });
+                return Ok(new { password_result = passwordResult, text = passwordResult == 0 ? string.Join("\n", PdfTexts(bytes, p.GetValueOrDefault("pdf_password"))) : "" });
             });
             api.MapPost("/pdf_to_texts/image_convert", (HttpContext ctx) =>
             {
@@ -453,8 +455,9 @@ namespace POPCORN.Server
                 var bytes = ReadUpload(ctx);
                 var passwordResult = PdfPasswordResult(bytes, p.GetValueOrDefault("pdf_password"));
                 if (passwordResult != 0) return Ok(new { password_result = passwordResult });
-                var guid = Job(ctx, () => string.Join("\n", PdfTexts(bytes)));
-                jobs[guid].Pages = Math.Max(1, Regex.Matches(Encoding.Latin1.GetString(bytes), @"/Type\s*/Page[^s]").Count);
+                var texts = PdfTexts(bytes, p.GetValueOrDefault("pdf_password"));
+                var guid = Job(ctx, () => string.Join("\n", texts));
+                jobs[guid].Pages = Math.Max(1, texts.Count);
                 return Ok(new { password_result = 0, guid });
             });
             // Each poll reads one more page until all pages are done.
@@ -568,41 +571,26 @@ namespace POPCORN.Server
             return stream.ToArray();
         }
 
-        // 0 readable, 1 encrypted and no password given. An encrypted PDF can't be read here, so a
-        // given password is reported wrong (2).
-        static int PdfPasswordResult(byte[] pdf, string password) =>
-            !Encoding.Latin1.GetString(pdf).Contains("/Encrypt") ? 0 : string.IsNullOrEmpty(password) ? 1 : 2;
-
-        // Text shown by Tj/TJ in the content streams (plain or FlateDecode).
-        static List<string> PdfTexts(byte[] pdf)
+        // 0 readable with the password given (none for a plain PDF), 1 encrypted and no password
+        // given, 2 a wrong password.
+        static int PdfPasswordResult(byte[] pdf, string password)
         {
-            var raw = Encoding.Latin1.GetString(pdf);
-            var texts = new List<string>();
-            foreach (Match m in Regex.Matches(raw, @"<<(.*?)>>\s*stream\r?\n", RegexOptions.Singleline))
+            try
             {
-                var start = m.Index + m.Length;
-                var end = raw.IndexOf("endstream", start);
-                if (end < 0) continue;
-                var data = pdf.AsSpan(start, end - start).ToArray();
-                var body = raw.Substring(start, end - start);
-                if (m.Groups[1].Value.Contains("/FlateDecode"))
-                {
-                    try
-                    {
-                        using var z = new ZLibStream(new MemoryStream(data), CompressionMode.Decompress);
-                        using var o = new MemoryStream();
-                        z.CopyTo(o);
-                        body = Encoding.Latin1.GetString(o.ToArray());
-                    }
-                    catch (InvalidDataException) { continue; }
-                }
-                foreach (Match t in Regex.Matches(body, @"\((.*?)(?<!\\)\)\s*Tj|\[(.*?)\]\s*TJ", RegexOptions.Singleline))
-                {
-                    var s = t.Groups[1].Success ? t.Groups[1].Value : string.Concat(Regex.Matches(t.Groups[2].Value, @"\((.*?)(?<!\\)\)").Select(x => x.Groups[1].Value));
-                    texts.Add(Regex.Replace(s, @"\\(.)", "$1"));
-                }
+                using var document = PdfDocument.Open(pdf, new ParsingOptions { Password = password ?? "" });
+                return 0;
             }
-            return texts;
+            catch (PdfDocumentEncryptedException)
+            {
+                return string.IsNullOrEmpty(password) ? 1 : 2;
+            }
+        }
+
+        // The text of each page.
+        static List<string> PdfTexts(byte[] pdf, string password)
+        {
+            using var document = PdfDocument.Open(pdf, new ParsingOptions { Password = password ?? "" });
+            return document.GetPages().Select(page => page.Text).ToList();
         }
 
         // An HTML5 page per slide of the uploaded deck, with its notes when asked for.

@@ -89,8 +89,14 @@ namespace POPCORN.Tests
             var dir = TestSetup.NewDir();
             var pdf = Path.Combine(dir, "plain.pdf");
             var locked = Path.Combine(dir, "locked.pdf");
-            File.WriteAllText(pdf, "%PDF-1.4\n1 0 obj<<>>stream\nBT (Hi. All good!) Tj ET\nendstream\nendobj\n%%EOF\n");
-            File.WriteAllText(locked, "%PDF-1.4\ntrailer<</Encrypt 1 0 R>>\n%%EOF\n");
+            // One page showing "Hi. All good!". The locked copy needs the password "right": its streams
+            // stay plain (Identity filters), so only /U, the check of "right", is computed.
+            var body = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n"
+                + "3 0 obj<</Type/Page/Parent 2 0 R/Resources<</Font<</F1<</Subtype/Type1/BaseFont/Helvetica>>>>>>/Contents 4 0 R>>endobj\n"
+                + "4 0 obj<</Length 44>>stream\nBT /F1 12 Tf 10 100 Td (Hi. All good!) Tj ET\nendstream endobj\nxref\n0 0\ntrailer<</Size 5/Root 1 0 R";
+            File.WriteAllText(pdf, body + ">>\n%%EOF\n");
+            File.WriteAllText(locked, body + "/Encrypt<</Filter/Standard/V 4/R 4/Length 128/CF<</StdCF<</CFM/V2>>>>/StmF/Identity/StrF/Identity/P -4/O<"
+                + new string('0', 64) + ">/U<fc9addcb1dc50c5c468c47965316627c>>>>>\n%%EOF\n");
             var cut = ctx.Render<SpeechToTextDialog>();
             var txt = Path.Combine(dir, "plain.txt");
             await cut.InvokeAsync(() => cut.Instance.selectedTextFile = txt);
@@ -100,6 +106,7 @@ namespace POPCORN.Tests
             Assert.Equal("Hi.\r\n All good!\r\n" + Environment.NewLine, File.ReadAllText(txt));
 
             // A locked PDF, as text and as page images (ConvertPdfImageToText).
+            Assert.Equal("Hi. All good!", Auth.UploadPdfToText("right", locked));
             Assert.Equal(Properties.Resources.PdfToTextWrongPassError, Assert.Throws<Exception>(() => Auth.UploadPdfToText("wrong", locked)).Message);
             var e = await Assert.ThrowsAsync<Exception>(() => (Task<string>)Call(cut.Instance, "Start", "wrong", "ja", locked));
             Assert.Equal(Properties.Resources.PdfToTextWrongPassError, e.Message);
