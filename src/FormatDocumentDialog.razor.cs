@@ -433,6 +433,7 @@ namespace POPCORN
             this.Valid(this.inputText);
             if (this.errorMessage != null)
             {
+                await pleaseWaitDialog.CloseAsync();
                 ShowCommonErrorDialog(errorMessage);
                 return;
             }
@@ -465,6 +466,7 @@ namespace POPCORN
             this.Valid(text);
             if (this.errorMessage != null)
             {
+                await pleaseWaitDialog.CloseAsync();
                 ShowCommonErrorDialog(errorMessage);
                 return;
             }
@@ -636,15 +638,17 @@ namespace POPCORN
                         file_write(outputText, tempFile);
                         System.IO.File.Delete(destFilePath);
                         System.IO.File.Move(tempFile, destFilePath);
+                        ShowSaved();
                     }
                 });
             }
             else
             {
                 file_write(outputText, destFilePath);
+                ShowSaved();
             }
             // Yes opens the saved file with the system's default handler.
-            System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
+            void ShowSaved() => System.Windows.Application.Current.Dispatcher.Invoke(new Action(() => {
                 confirmDialogYesNo.Show(new ConfirmDialogProps()
                 {
                     Body = Resources.FormatTextSaveFinished,

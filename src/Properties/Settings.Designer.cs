@@ -111,9 +111,9 @@ namespace POPCORN.Properties
         public string FormTranslationDocumentDestLang { get => (string)this[nameof(FormTranslationDocumentDestLang)]; set => this[nameof(FormTranslationDocumentDestLang)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string FormTranslationDocumentEngine { get => (string)this[nameof(FormTranslationDocumentEngine)]; set => this[nameof(FormTranslationDocumentEngine)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("ja-JP")]
         public string FormatTextLanguage { get => (string)this[nameof(FormatTextLanguage)]; set => this[nameof(FormatTextLanguage)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("ja-JP")]
         public string SummarizeTextLanguage { get => (string)this[nameof(SummarizeTextLanguage)]; set => this[nameof(SummarizeTextLanguage)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("300")]
         public int SummarizeTextCount { get => (int)this[nameof(SummarizeTextCount)]; set => this[nameof(SummarizeTextCount)] = value; }
@@ -129,7 +129,7 @@ namespace POPCORN.Properties
         public string TextEditorQuestionFormat { get => (string)this[nameof(TextEditorQuestionFormat)]; set => this[nameof(TextEditorQuestionFormat)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("normal")]
         public string TextEditorQuestionDifficulty { get => (string)this[nameof(TextEditorQuestionDifficulty)]; set => this[nameof(TextEditorQuestionDifficulty)] = value; }
-        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("pick_q_a")]
         public string TextEditorQAFormat { get => (string)this[nameof(TextEditorQAFormat)]; set => this[nameof(TextEditorQAFormat)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("")]
         public string SpeechToTextLanguage { get => (string)this[nameof(SpeechToTextLanguage)]; set => this[nameof(SpeechToTextLanguage)] = value; }
