@@ -821,6 +821,7 @@ namespace POPCORN
                             {
                             }
                         });
+                        return;
                     }
                 }
             }
@@ -860,6 +861,7 @@ namespace POPCORN
                         {
                         }
                     });
+                    return;
                 }
             }
 
