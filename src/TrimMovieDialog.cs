@@ -1215,8 +1215,15 @@ namespace POPCORN
 				// OperationCanceledException and so lands in the canceled handler below.
 				while (!exec.IsCompleted && !exec.IsFaulted && !exec.IsCanceled)
 				{
-					// Check for cancellation from the dialog flag
-					if (pleaseWaitDialog!.Canceled) throw new TaskCanceledException();
+					// Check for cancellation from the dialog flag. As in ConcatMovieDialog, the
+					// running ffmpeg is ended through FFMpeg.Processes; once its task has ended, the
+					// partial output is deleted.
+					if (pleaseWaitDialog!.Canceled)
+					{
+						if (FFMpeg.Processes.TryGetValue(optionString, out var process)) process.Kill();
+						exec.ContinueWith(_ => MyFile.Delete(destinationPath)).Wait();
+						throw new TaskCanceledException();
+					}
 					// Check if the Task faulted
 					if (exec.IsFaulted)
 					{
