@@ -959,10 +959,12 @@ namespace POPCORN
                 // rescans the disk, and index i of sources must pair with index i of dest.
                 List<string> sources = SourceMovieFiles;
                 List<string> dest = DestMovieFiles;
+                string arguments = "";
+                int i = 0;
                 task = Task.Run(() =>
                  {
                      // Compress コマンド
-                     for (int i = 0; i < sources.Count; i++)
+                     for (i = 0; i < sources.Count; i++)
                      {
                          // Fills the "Count" and "All" placeholders. For the second of five files,
                          // they become "2" and "5".
@@ -970,17 +972,24 @@ namespace POPCORN
                          // -y lets ffmpeg overwrite without prompting, because overwriting was
                          // already confirmed in Save. Both paths are wrapped in quotes so spaces
                          // in names survive.
-                         FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, @"-y -i """ + sources[i] + @""" " + optionString + @"""" + dest[i] + @"""");
+                         arguments = @"-y -i """ + sources[i] + @""" " + optionString + @"""" + dest[i] + @"""";
+                         FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, arguments);
                      }
                  });
 
                 // Polls on this thread until the compression task finishes or the user cancels.
                 // Cancelling throws, so the catch below closes the wait dialog and shows the
-                // message.
+                // message. Before that, ffmpeg is ended through FFMpeg.Processes, as
+                // ConcatMovieDialog does, and once the task has ended the outputs this run wrote
+                // (dest[0] to dest[i]) are deleted.
                 while (task.IsCompleted == false && task.IsFaulted == false && task.IsCanceled == false)
                 {
                     if (pleaseWaitDialog.Canceled)
+                    {
+                        if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
+                        task.ContinueWith(_ => dest.Take(i + 1).ToList().ForEach(MyFile.Delete)).Wait();
                         throw new TaskCanceledException();
+                    }
 
                     if (task.IsFaulted)
                     {
