@@ -1105,10 +1105,16 @@ namespace POPCORN
 
                 // Polls every 100 ms so the wait dialog's cancel flag is seen while the process
                 // task runs. Cancelling only leaves this loop through the TaskCanceledException
-                // handler below.
+                // handler below, after ending ffmpeg through FFMpeg.Processes (as ConcatMovieDialog
+                // does) and deleting the partial output once the task has ended.
                 while (!ffmpegTask.IsCompleted)
                 {
-                    if (pleaseWaitDialog!.Canceled) throw new TaskCanceledException();
+                    if (pleaseWaitDialog!.Canceled)
+                    {
+                        if (FFMpeg.Processes.TryGetValue(ffmpegCommand, out var process)) process.Kill();
+                        ffmpegTask.ContinueWith(_ => MyFile.Delete(destFullPath)).Wait();
+                        throw new TaskCanceledException();
+                    }
                     await Task.Delay(100);
                 }
 
