@@ -698,6 +698,7 @@ namespace POPCORN
 
                 progressString = "";
 
+                string arguments = "";
                 task = Task.Run(() =>
                 {
                     // This runs on a pool thread; the progressString setter moves the update to
@@ -709,16 +710,21 @@ namespace POPCORN
                     // 1:a:0? takes the first audio stream of the second input. The trailing "?"
                     // makes that map optional, so a second input with no audio does not fail the
                     // run. Every path is quoted so spaces in it survive.
-                    FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, "-y -i \"" + MovieSource + "\" -i \"" + SoundSource + "\" -c:v copy -c:a aac -map 0:v:0 -map 1:a:0? \"" + DestFileName + "\"");
+                    arguments = "-y -i \"" + MovieSource + "\" -i \"" + SoundSource + "\" -c:v copy -c:a aac -map 0:v:0 -map 1:a:0? \"" + DestFileName + "\"";
+                    FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, arguments);
                 });
 
                 // This loop polls the completion state and the cancel flag set by the wait
                 // dialog's callback. Throwing here leaves the try, so the catch below closes the
-                // wait dialog and shows the message.
+                // wait dialog and shows the message. A cancel first ends ffmpeg through
+                // FFMpeg.Processes, as ConcatMovieDialog does, and deletes the partial output once
+                // the task has ended.
                 while (task.IsCompleted == false && task.IsFaulted == false && task.IsCanceled == false)
                 {
                     if (pleaseWaitDialog.Canceled == true)
                     {
+                        if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
+                        task.ContinueWith(_ => MyFile.Delete(DestFileName)).Wait();
                         throw new TaskCanceledException();
                     }
 
