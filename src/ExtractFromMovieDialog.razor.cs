@@ -690,6 +690,7 @@ namespace POPCORN
                 // Assigning progressString updates the wait dialog body through the UI dispatcher,
                 // which is why it can also be set inside Task.Run below.
                 progressString = "";
+                string arguments = "";
                 task = Task.Run(() =>
                 {
                     progressString = POPCORN.Properties.Resources.CommonWait;
@@ -698,7 +699,8 @@ namespace POPCORN
                     // the command becomes -y -i "C:\in.mov" -an -vcodec copy "C:\out\clip.mp4".
                     // Here -an drops the sound, -vcodec copy keeps the picture without
                     // re-encoding, and -y lets ffmpeg overwrite an existing output without asking.
-                    FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, $"-y -i \"{MovieSource}\"{ImageOrSound}\"{DestFileName}\"");
+                    arguments = $"-y -i \"{MovieSource}\"{ImageOrSound}\"{DestFileName}\"";
+                    FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, arguments);
                 });
 
                 //キャンセルされた時
@@ -706,6 +708,10 @@ namespace POPCORN
                 {
                     if (pleaseWaitDialog.Canceled)
                     {
+                        // As in ConcatMovieDialog, ffmpeg is ended through FFMpeg.Processes; the
+                        // partial output is deleted once the task has ended.
+                        if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
+                        task.ContinueWith(_ => MyFile.Delete(DestFileName)).Wait();
                         throw new TaskCanceledException();
                     }
                     if (task.IsFaulted)
