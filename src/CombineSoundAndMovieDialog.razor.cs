@@ -724,7 +724,7 @@ namespace POPCORN
                     if (pleaseWaitDialog.Canceled == true)
                     {
                         if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
-                        task.ContinueWith(_ => MyFile.Delete(DestFileName)).Wait();
+                        await task.ContinueWith(_ => MyFile.Delete(DestFileName));
                         throw new TaskCanceledException();
                     }
 

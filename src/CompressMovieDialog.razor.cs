@@ -987,7 +987,7 @@ namespace POPCORN
                     if (pleaseWaitDialog.Canceled)
                     {
                         if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
-                        task.ContinueWith(_ => dest.Take(i + 1).ToList().ForEach(MyFile.Delete)).Wait();
+                        await task.ContinueWith(_ => dest.Take(i + 1).ToList().ForEach(MyFile.Delete));
                         throw new TaskCanceledException();
                     }
 

@@ -711,7 +711,7 @@ namespace POPCORN
                         // As in ConcatMovieDialog, ffmpeg is ended through FFMpeg.Processes; the
                         // partial output is deleted once the task has ended.
                         if (FFMpeg.Processes.TryGetValue(arguments, out var process)) process.Kill();
-                        task.ContinueWith(_ => MyFile.Delete(DestFileName)).Wait();
+                        await task.ContinueWith(_ => MyFile.Delete(DestFileName));
                         throw new TaskCanceledException();
                     }
                     if (task.IsFaulted)

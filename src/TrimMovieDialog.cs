@@ -1221,7 +1221,7 @@ namespace POPCORN
 					if (pleaseWaitDialog!.Canceled)
 					{
 						if (FFMpeg.Processes.TryGetValue(optionString, out var process)) process.Kill();
-						exec.ContinueWith(_ => MyFile.Delete(destinationPath)).Wait();
+						await exec.ContinueWith(_ => MyFile.Delete(destinationPath));
 						throw new TaskCanceledException();
 					}
 					// Check if the Task faulted

@@ -1112,7 +1112,7 @@ namespace POPCORN
                     if (pleaseWaitDialog!.Canceled)
                     {
                         if (FFMpeg.Processes.TryGetValue(ffmpegCommand, out var process)) process.Kill();
-                        ffmpegTask.ContinueWith(_ => MyFile.Delete(destFullPath)).Wait();
+                        await ffmpegTask.ContinueWith(_ => MyFile.Delete(destFullPath));
                         throw new TaskCanceledException();
                     }
                     await Task.Delay(100);
