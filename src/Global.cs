@@ -66,6 +66,7 @@ namespace POPCORN
         /// <summary>A new, unused path in the working folder, to use as a file or a folder name.</summary>
         public static string GetPopcornTempFileName() => Path.Combine(GetPopcornTempDirName(), Path.GetRandomFileName());
 
+        /// <summary>The same path each time for one name, such as FFMpeg's "tmp.mp4"; a new name is the overload above.</summary>
         public static string GetPopcornTempFileName(string suffix) => Path.Combine(GetPopcornTempDirName(), suffix);
 
         /// <summary>Where a generated video or HTML is laid out before it is uploaded.</summary>
