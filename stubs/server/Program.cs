@@ -449,17 +449,14 @@ namespace POPCORN.Server
             api.MapPost("/pdf_to_texts/convert", (HttpContext ctx) =>
             {
                 var p = P(ctx);
-                var bytes = ReadUpload(ctx);
-                var passwordResult = PdfPasswordResult(bytes, p.GetValueOrDefault("pdf_password"));
-                return Ok(new { password_result = passwordResult, text = passwordResult == 0 ? string.Join("\n", PdfTexts(bytes, p.GetValueOrDefault("pdf_password"))) : "" });
+                var (passwordResult, texts) = ReadPdf(ReadUpload(ctx), p.GetValueOrDefault("pdf_password"));
+                return Ok(new { password_result = passwordResult, text = passwordResult == 0 ? string.Join("\n", texts) : "" });
             });
             api.MapPost("/pdf_to_texts/image_convert", (HttpContext ctx) =>
             {
                 var p = P(ctx);
-                var bytes = ReadUpload(ctx);
-                var passwordResult = PdfPasswordResult(bytes, p.GetValueOrDefault("pdf_password"));
+                var (passwordResult, texts) = ReadPdf(ReadUpload(ctx), p.GetValueOrDefault("pdf_password"));
                 if (passwordResult != 0) return Ok(new { password_result = passwordResult });
-                var texts = PdfTexts(bytes, p.GetValueOrDefault("pdf_password"));
                 var guid = Job(ctx, () => string.Join("\n", texts));
                 jobs[guid].Pages = Math.Max(1, texts.Count);
                 return Ok(new { password_result = 0, guid });
@@ -575,26 +572,19 @@ namespace POPCORN.Server
             return stream.ToArray();
         }
 
-        // 0 readable with the password given (none for a plain PDF), 1 encrypted and no password
-        // given, 2 a wrong password.
-        static int PdfPasswordResult(byte[] pdf, string password)
+        // The password result, with the text of each page when it is 0: 0 readable with the password
+        // given (none for a plain PDF), 1 encrypted and no password given, 2 a wrong password.
+        static (int PasswordResult, List<string> Texts) ReadPdf(byte[] pdf, string password)
         {
             try
             {
                 using var document = PdfDocument.Open(pdf, new ParsingOptions { Password = password ?? "" });
-                return 0;
+                return (0, document.GetPages().Select(page => page.Text).ToList());
             }
             catch (PdfDocumentEncryptedException)
             {
-                return string.IsNullOrEmpty(password) ? 1 : 2;
+                return (string.IsNullOrEmpty(password) ? 1 : 2, null);
             }
-        }
-
-        // The text of each page.
-        static List<string> PdfTexts(byte[] pdf, string password)
-        {
-            using var document = PdfDocument.Open(pdf, new ParsingOptions { Password = password ?? "" });
-            return document.GetPages().Select(page => page.Text).ToList();
         }
 
         // An HTML5 page per slide of the uploaded deck, with its notes when asked for.
