@@ -123,6 +123,7 @@ namespace POPCORN
         {
             Exception ex = e.Exception;
             ExitDueToUnhandledExceptionIfFatal(ex, "UI");
+            e.Handled = true;
         }
 
         /// <summary>
