@@ -147,14 +147,18 @@ namespace POPCORN
         {
             // Parses ffprobe's key=value lines into a flat dictionary. A key that appears in
             // several stream or format sections keeps the last value read. Only the text between
-            // the first and second '=' is stored, so "a=b=c" gives "b".
+            // the first and second '=' is stored, so "a=b=c" gives "b". Each stream's codec_name
+            // is also kept under codec_name_ and its codec_type, e.g. codec_name_audio.
             var ret = FFMpeg.ExecuteProcess(FfprobePath, string.Format("-show_format -show_streams \"{0}\"", AbsMovieFileName));
             var info = new Dictionary<string, string>();
+            var codecName = "";
             foreach (var i in ret.Split('\n').ToList())
             {
                 if (i.Contains('='))
                 {
                     info[i.Split('=')[0]] = i.Split('=')[1];
+                    if (i.Split('=')[0] == "codec_name") codecName = i.Split('=')[1];
+                    if (i.Split('=')[0] == "codec_type") info["codec_name_" + i.Split('=')[1]] = codecName;
                 }
             }
             return info;
@@ -197,8 +201,9 @@ namespace POPCORN
 
                 // Both streams are read fully before WaitForExit, so ExitCode is read only after
                 // all output is in.
+                var stdoutTask = proc.StandardOutput.ReadToEndAsync();
                 var stderr = proc.StandardError.ReadToEnd();
-                var stdout = proc.StandardOutput.ReadToEnd();
+                var stdout = stdoutTask.Result;
                 proc.WaitForExit();
 
                 var exitCode = proc.ExitCode;
@@ -320,7 +325,7 @@ namespace POPCORN
                           this._MovieInfo.AbsMovieFileName,
                           positionSec.ToString(),
                           Global.GetPopcornTempFileName(HeadMP4),
-                          (positionSec + 1).ToString(),
+                          positionSec.ToString(),
                           this.Duration.ToString(),
                           Global.GetPopcornTempFileName(TailMP4));
                     FFMpeg.ExecuteProcess(FfmpegPath, arg);
@@ -563,7 +568,7 @@ namespace POPCORN
             movieInfos.Add(FFMpeg.GetMovieInfo(fileAbsolutePaths[0]));
 
             // 1つ目の情報を変数に格納
-            var codec_name = movieInfos[0].ContainsKey("codec_name") ? movieInfos[0]["codec_name"] : "";
+            var codec_name = movieInfos[0].ContainsKey("codec_name_video") ? movieInfos[0]["codec_name_video"] : "";
             var width = movieInfos[0].ContainsKey("width") ? movieInfos[0]["width"] : "";
             var height = movieInfos[0].ContainsKey("height") ? movieInfos[0]["height"] : "";
             var r_frame_rate = movieInfos[0].ContainsKey("r_frame_rate") ? movieInfos[0]["r_frame_rate"] : "";
@@ -576,7 +581,7 @@ namespace POPCORN
             for (int i = 1; i < fileAbsolutePaths.Length; i++)
             {
                 movieInfos.Add(FFMpeg.GetMovieInfo(fileAbsolutePaths[i]));
-                var _codec_name = movieInfos[i].ContainsKey("codec_name") ? movieInfos[i]["codec_name"] : "";
+                var _codec_name = movieInfos[i].ContainsKey("codec_name_video") ? movieInfos[i]["codec_name_video"] : "";
                 var _width = movieInfos[i].ContainsKey("width") ? movieInfos[i]["width"] : "";
                 var _height = movieInfos[i].ContainsKey("height") ? movieInfos[i]["height"] : "";
                 var _r_frame_rate = movieInfos[i].ContainsKey("r_frame_rate") ? movieInfos[i]["r_frame_rate"] : "";

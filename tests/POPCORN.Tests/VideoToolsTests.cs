@@ -70,6 +70,10 @@ namespace POPCORN.Tests
             var large = TestSetup.MakeClip(dir, "c.mp4", 2, "640x480");
             Assert.False(FFMpeg.NeedReencode(new[] { a, b }));
             Assert.True(FFMpeg.NeedReencode(new[] { a, large }));
+            // The same size and sound, another picture codec
+            var mpeg4 = Path.Combine(dir, "mpeg4.mp4");
+            Ffmpeg($"-y -i \"{a}\" -c:v mpeg4 -c:a copy \"{mpeg4}\"");
+            Assert.True(FFMpeg.NeedReencode(new[] { a, mpeg4 }));
             // ConcatMovieDialog.Concat: stream copy for alike clips, its re-encode options for the others
             Assert.InRange(Seconds(Concat(dir, "copied.mp4", "-c copy", a, b)), 3.8, 4.3);
             var reencoded = Concat(dir, "reencoded.mp4", "-ar 22050 -r 15 -c:v libx264 -c:a aac -map 0:v -map 0:a -crf 20", a, large);
