@@ -302,6 +302,16 @@ namespace POPCORN
                     Body = Res.CommonDeleteDir.Replace("dirname", DestFileName),
                     ConfirmedAction = () =>
                     {
+                        try
+                        {
+                            Directory.Delete(DestFileName, true);
+                        }
+                        catch (Exception e)
+                        {
+                            Global.Log.Error(e);
+                            CommonErrorDialog(e.Message);
+                            return;
+                        }
                         Task.Run(() =>
                         {
                             Concat(needReencode);
