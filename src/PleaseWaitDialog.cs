@@ -109,6 +109,10 @@ namespace POPCORN
             // Waits 300 ms, then renders, and only then asks the script to open the dialog.
             // showIfClosed needs the element reference captured at render.
             await Task.Delay(300);
+            if (!shown)
+            {
+                return;
+            }
             StateHasChanged();
             await JS.InvokeVoidAsync("showIfClosed", pleaseWaitDialog);
         }
