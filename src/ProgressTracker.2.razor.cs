@@ -117,7 +117,7 @@ namespace POPCORN
             }
             set
             {
-                IsSpeechCloud = value;
+                // The value is derived from SelectedVoice, so an assignment has no effect.
             }
         }
 
@@ -166,6 +166,7 @@ namespace POPCORN
             }
             catch
             {
+                _SelectedPowerPointDest = null;
                 throw;
             }
             SelectedPowerPointDest.SaveAllNotes();
@@ -634,7 +635,7 @@ namespace POPCORN
             // deck exists. Later visits reuse it until a setting change clears it.
             if (index == 3)
             {
-                if (_SelectedPowerPointDest == null)
+                if (ShouldTranslate && _SelectedPowerPointDest == null)
                 {
                     await pleaseWaitDialog.ShowAsync();
 
