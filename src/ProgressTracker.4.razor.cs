@@ -325,35 +325,57 @@ namespace POPCORN
             duplicatingBlocks = true;
             // SaveAllNotes runs on the UI thread through the dispatcher. Task.Run only lets this
             // method await the work instead of blocking its caller.
-            await Task.Run(() => 
+            try
             {
-                Application.Current.Dispatcher.Invoke(() => {
-                    SelectedPowerPoint.SaveAllNotes(SelectedPPTFilePath); 
-                    // The flag is reset only after SaveAllNotes returns, so a second click during
-                    // the save is dropped.
-                    duplicatingBlocks = false;
-                    SaveButtonEnabled = false;
-                    root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
-                }
-                );
-            });
+                await Task.Run(() => 
+                {
+                    Application.Current.Dispatcher.Invoke(() => {
+                        SelectedPowerPoint.SaveAllNotes(SelectedPPTFilePath); 
+                        // The flag is reset only after SaveAllNotes returns, so a second click during
+                        // the save is dropped.
+                        duplicatingBlocks = false;
+                        SaveButtonEnabled = false;
+                        root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
+                    }
+                    );
+                });
+            }
+            catch (Exception e)
+            {
+                Global.Log.Warn(e);
+            }
+            finally
+            {
+                duplicatingBlocks = false;
+            }
             StateHasChanged();
         }
         private async void SavePPTDest()
         {
             if (duplicatingBlocks) { return; }
             duplicatingBlocks = true;
-            await Task.Run(() => 
+            try
             {
-                Application.Current.Dispatcher.Invoke(() => 
+                await Task.Run(() => 
                 {
-                    SelectedPowerPointDest.SaveAllNotes(SelectedPPTFilePathDest); 
-                    duplicatingBlocks = false;
-                    SaveButtonEnabledDest = false;
-                    root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
-                }
-                );
-            });
+                    Application.Current.Dispatcher.Invoke(() => 
+                    {
+                        SelectedPowerPointDest.SaveAllNotes(SelectedPPTFilePathDest); 
+                        duplicatingBlocks = false;
+                        SaveButtonEnabledDest = false;
+                        root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
+                    }
+                    );
+                });
+            }
+            catch (Exception e)
+            {
+                Global.Log.Warn(e);
+            }
+            finally
+            {
+                duplicatingBlocks = false;
+            }
             StateHasChanged();
         }
         
