@@ -23,13 +23,15 @@ namespace POPCORN
 {
     public partial class ProgressTracker : ComponentBase
     {
+        private bool convertCompleted;
+
         private async Task OnConvertBtnClickAsync()
         {
             // Preview stays disabled for the whole conversion and is re-enabled only in the
             // finally block of OnConvertAsync.
             PreviewDisabled = true;
 
-            Task t = OnConvertAsync();
+            Task t = Task.Run(() => OnConvertAsync());
             try
             {
                 // 処理中ダイアログの表示
@@ -38,6 +40,7 @@ namespace POPCORN
                 // WhenAny on a single task waits for it to finish but never throws; any fault of t
                 // surfaces only at the await t below.
                 await Task.WhenAny(t);
+                if (!convertCompleted) return;
 
                 // Dispatcher.Invoke returns the Task of the async lambda, so awaiting it waits for
                 // the dialog to close on the UI thread.
@@ -141,6 +144,7 @@ namespace POPCORN
         {
             try
             {
+                convertCompleted = false;
                 powerPointToMovie = new PowerPointToMovie(input_path,outputFileName,false, tmpTranslatedPowerpointOutputFileName,null, vttAlign, VttFileName, EmbedSubtitle && !AddVttNo, subtitleSize);
                 _Convert(outputFileType == "web");
                 
@@ -153,6 +157,7 @@ namespace POPCORN
                     // The upload dialog opens only after a conversion that did not throw.
                     uploadHtml.showModal(outputFileName, ShouldTranslate, powerPointToMovie.translationEngine);
                 });
+                convertCompleted = true;
             }
             catch (TaskCanceledException e)
             {
