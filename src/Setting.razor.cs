@@ -575,6 +575,8 @@ namespace POPCORN
             }
             catch (Exception ex)
             {
+                // Puts the stored proxy settings back in effect.
+                WebRequestResponse.SetProxySetting();
                 // Every failure shows the same network error, whether it is a connection problem
                 // or a server that lacks "result_code".
                 okDialogProps.IconClass = OKDialogProps.IconClassWarning;
