@@ -517,7 +517,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
         });
 
         // ファイルの種類を確認
-        string i_ext = Path.GetExtension(selectedSoundFile);
+        string i_ext = Path.GetExtension(selectedSoundFile)?.ToLowerInvariant();
         if (MovieExtensionList.Contains(i_ext))
         {
             isSpeechFile = true;
