@@ -108,7 +108,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                         Global.Log.Info("CANCELED - ErrorCode: " + e1.ErrorCode.ToString());
                         Global.Log.Info("CANCELED - ErrorDetails: " + e1.ErrorDetails);
                         
-                        throw new Exception(e1.ErrorDetails);
+                        stopRecognition.TrySetException(new Exception(e1.ErrorDetails));
                     }
 
                     stopRecognition.TrySetResult(0);
@@ -125,13 +125,16 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                 await recognizer.StartContinuousRecognitionAsync();
 
                 // Waits for completion.
-                // Use Task.WaitAny to keep the task rooted.
-                Task.WaitAny(new[] { stopRecognition.Task });
+                // Use Task.WhenAny to keep the task rooted.
+                await Task.WhenAny(stopRecognition.Task);
 
                 // Stops recognition.
                 await recognizer.StopContinuousRecognitionAsync();
 
                 recognizer.Dispose();
+
+                if (stopRecognition.Task.IsFaulted) throw stopRecognition.Task.Exception.InnerException;
+                token.ThrowIfCancellationRequested();
             }
             else
             {
@@ -215,6 +218,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                         // original type, such as a WebException, rather than the
                         // AggregateException wrapper the task holds.
                         if (task.IsFaulted) throw task.Exception.InnerException;
+                        if (task.IsCanceled) token.ThrowIfCancellationRequested();
 
                         // Speaker labels from the service are renumbered in order of first
                         // appearance. Labels "B", "A", "B" become Speaker1, Speaker2, Speaker1.
@@ -308,6 +312,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                             }
 
                             if (task.IsFaulted) throw task.Exception.InnerException;
+                            if (task.IsCanceled) token.ThrowIfCancellationRequested();
 
                             result += res_text;
                         }

@@ -81,6 +81,11 @@ namespace POPCORN.Tests
             var text = await (Task<string>)Call(cut.Instance, "ExecuteConversionAudio", "ja-JP", wav, 3.0, true);
             Assert.Equal("[sound 0.00-1.00s][sound 2.00-3.00s]", text);
             Assert.Equal("[音声 0.00-1.00s][音声 2.00-3.00s]", Call(cut.Instance, "ConvertByDictionary", "ja-JP", text));
+
+            // A sound the service can't read is an error, not an empty text.
+            File.WriteAllText(wav, "");
+            var error = await Assert.ThrowsAsync<Exception>(() => (Task<string>)Call(cut.Instance, "ExecuteConversionAudio", "ja-JP", wav, 3.0, true));
+            Assert.Contains(wav, error.Message);
         }
 
         [Fact]
