@@ -398,7 +398,7 @@ namespace POPCORN
         /// Order matters: validation must pass before the visibility choice is saved and before the
         /// upload starts. A missing file or empty title returns with the settings untouched.
         /// </summary>
-        private void YES()
+        private async void YES()
         {
             // Cleared so a failure from a previous attempt is not reported again.
             webErrMes = "";
@@ -422,8 +422,9 @@ namespace POPCORN
             Properties.Settings.Default.Save();
             var uploadTask = Task.Run(() =>
             {
-                UploadServerHtml();
+                return UploadServerHtml();
             });
+            await uploadTask;
 
             if (!string.IsNullOrEmpty(webErrMes))
             {
@@ -481,10 +482,10 @@ namespace POPCORN
 
         /// <summary>
         /// Runs on a thread-pool thread started from YES. Every UI component is touched through
-        /// Application.Current.Dispatcher. Errors are caught here, because an async void method has
-        /// no task for a caller to observe.
+        /// Application.Current.Dispatcher. Errors are caught here and left in webErrMes, which YES
+        /// reads once the returned task has ended.
         /// </summary>
-        private async void UploadServerHtml()
+        private async Task UploadServerHtml()
         {
             Global.Log.Info("Start - " + Properties.Resources.PowerPointToMovieUploadServer);
             Global.Log.Info(Properties.Resources.UploadHtmlSourceFile + " - " + createdHtmlPath);
