@@ -416,7 +416,7 @@ namespace POPCORN
             });
         }
 
-        void YES()
+        async void YES()
         {
             webErrMes = "";
             if (!File.Exists(createdVideoPath))
@@ -456,8 +456,9 @@ namespace POPCORN
             // The upload runs off the UI thread so the wait dialog can render and respond to
             // cancel.
             Task taskWorker = Task.Run(() => {
-                UploadServerVideo();
+                return UploadServerVideo();
             });
+            await taskWorker;
             if (!string.IsNullOrEmpty(webErrMes))
             {
                 CommonErrorDialog(webErrMes);
@@ -531,7 +532,7 @@ namespace POPCORN
         /// cleanup, QR code for the GUID. Errors are caught here, logged and shown; none reach the
         /// caller.
         /// </summary>
-        async void UploadServerVideo()
+        async Task UploadServerVideo()
         {
             Global.Log.Info("Start - " + Properties.Resources.PowerPointToMovieUploadServer);
             Global.Log.Info(Properties.Resources.UploadVideoSourceFile+" - " + createdVideoPath);
