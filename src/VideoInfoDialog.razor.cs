@@ -399,7 +399,7 @@ namespace POPCORN
                             // Keeps the path relative to the chosen folder by removing the folder
                             // text and the separator after it. For example, folder "C:\V" and file
                             // "C:\V\a.mp4" give "\a.mp4", then "a.mp4".
-                            var fn = source.Replace(selectedPath!, "").Remove(0, 1);
+                            var fn = source.Replace(selectedPath!, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             // Only the FFMpeg call is guarded. A missing bit_rate key, or a value
                             // that is not an Int32, faults the scan task and stops it at that
                             // file.
@@ -422,6 +422,10 @@ namespace POPCORN
                     // on any final state of the scan.
                     while (!task.IsCompleted && !task.IsFaulted && !task.IsCanceled)
                     {
+                    }
+                    if (task.IsFaulted && !(task.Exception?.InnerException is TaskCanceledException))
+                    {
+                        await task;
                     }
 
                     // Rows were added on a pool thread. Rendering and closing the wait dialog go
