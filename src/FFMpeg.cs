@@ -54,7 +54,7 @@ namespace POPCORN
         /// <summary>
         /// 選択された動画の長さ
         /// </summary>
-        public TimeSpan Duration => TimeSpan.FromSeconds(Convert.ToDouble(this.Detail["duration"]));
+        public TimeSpan Duration => TimeSpan.FromSeconds(Convert.ToDouble(this.Detail["duration"], System.Globalization.CultureInfo.InvariantCulture));
 
         /// <summary>
         /// アスペクト比を動画の解像度にあわせているかどうか

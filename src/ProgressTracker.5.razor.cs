@@ -514,7 +514,7 @@ namespace POPCORN
                             // Audio shorter than 0.3 s is reported as a voice type error. An
                             // InvalidDataException while reading the duration is reported as an
                             // invalid tag.
-                            if (Convert.ToDouble(FFMpeg.GetDuration(tmpMp3Path)) < 0.3)
+                            if (Convert.ToDouble(FFMpeg.GetDuration(tmpMp3Path), System.Globalization.CultureInfo.InvariantCulture) < 0.3)
                             {
                                 throw new System.Exception(Properties.Resources.TestVoiceTypeError);
                             }

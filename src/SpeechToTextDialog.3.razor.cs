@@ -988,7 +988,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                 FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, $"-y -i \"{inputFileName}\"{option}\"{flacPath}\"");
 
                 // 動画時間
-                double duration = double.Parse(FFMpeg.GetMovieInfo(flacPath)["duration"]);
+                double duration = double.Parse(FFMpeg.GetMovieInfo(flacPath)["duration"], System.Globalization.CultureInfo.InvariantCulture);
 
                 // The quota is kept in hours and the duration in seconds, hence the division by
                 // 3600. For example, with 9.5 h used of 10 h, a 1800 s file gives exactly 10 and

@@ -761,7 +761,7 @@ namespace POPCORN
 			}
 			try
 			{
-				movieDuration = Convert.ToDouble(FFMpeg.GetDuration(_selectedPath));
+				movieDuration = Convert.ToDouble(FFMpeg.GetDuration(_selectedPath), CultureInfo.InvariantCulture);
 				currentSeekBarPosition = 0;
 				// Clamps times kept from an earlier file into this file's length. Example: start
 				// 30 and end 45 with a new 20 s file give start 20 and end 20, which Valid then

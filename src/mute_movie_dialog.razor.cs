@@ -679,7 +679,7 @@ namespace POPCORN
             if (string.IsNullOrEmpty(MovieSource) || !File.Exists(MovieSource)) return;
             try
             {
-                movieDuration = Convert.ToDouble(FFMpeg.GetDuration(MovieSource));
+                movieDuration = Convert.ToDouble(FFMpeg.GetDuration(MovieSource), System.Globalization.CultureInfo.InvariantCulture);
                 currentSeekBarPosition = 0;
 
                 await LoadVideoSource();
