@@ -835,7 +835,7 @@ namespace POPCORN
                         // Strips the output folder and the following separator so only the file
                         // name is listed. For example, "C:\out\a-compress.mp4" with folder
                         // "C:\out" becomes "a-compress.mp4".
-                        message += destFile.Replace(selectedFolder, "").Remove(0, 1) + "\r\n";
+                        message += destFile.Replace(selectedFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + "\r\n";
                     }
                 }
                 if (message != "")
@@ -1310,7 +1310,7 @@ namespace POPCORN
                     }
                     else if (File.Exists(destPath))
                     {
-                        message += destPath.Replace(selectedFolder, "").Remove(0, 1) + "\r\n";
+                        message += destPath.Replace(selectedFolder, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + "\r\n";
                     }
                 }
             }
