@@ -1125,7 +1125,7 @@ namespace POPCORN
                         {
                             Global.Log.Info($"CANCELED - ErrorCode: {e1.ErrorCode}");
                             Global.Log.Info($"CANCELED - ErrorDetails: {e1.ErrorDetails}");
-                            throw new Exception(e1.ErrorDetails);
+                            stopRecognition.TrySetException(new Exception(e1.ErrorDetails));
                         }
                         stopRecognition.TrySetResult(0);
                     };
@@ -1155,6 +1155,7 @@ namespace POPCORN
                     }
                     // Waits for completion. 
                     Task.WaitAny(new[] { stopRecognition.Task });
+                    if (stopRecognition.Task.IsFaulted) throw stopRecognition.Task.Exception.InnerException;
 
                     // Stops continuous recognition
                     if (token.IsCancellationRequested)
