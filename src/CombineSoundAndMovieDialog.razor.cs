@@ -734,7 +734,7 @@ namespace POPCORN
                         throw task.Exception.InnerException;
                     }
                 }
-                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                // The loop also ends when the task faults.
                 if (task.IsFaulted == true) throw task.Exception.InnerException;
 
                 // The result dialogs are shown through the dispatcher because Do runs on a pool
@@ -818,7 +818,7 @@ namespace POPCORN
 
             // The checks are ordered so the cheap ones run first. The || short-circuits, so
             // DestFileName (Path.Combine) is only evaluated once Dest is known to be non-blank.
-            if (string.IsNullOrWhiteSpace(MovieSource) == true || string.IsNullOrWhiteSpace(SoundSource) == true || string.IsNullOrWhiteSpace(Dest) == true || string.IsNullOrWhiteSpace(OutputName) == true) // Mend: tested DestFileName, never blank once Dest is set, so an empty name passed
+            if (string.IsNullOrWhiteSpace(MovieSource) == true || string.IsNullOrWhiteSpace(SoundSource) == true || string.IsNullOrWhiteSpace(Dest) == true || string.IsNullOrWhiteSpace(OutputName) == true)
             {
                 errorMessage = POPCORN.Properties.Resources.CommonInputAllPlease;
                 return;

@@ -451,7 +451,7 @@ namespace POPCORN
                         throw task.Exception.InnerException;
                     }
                 }
-                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                // The loop also ends when the task faults.
                 if (task.IsFaulted) throw task.Exception.InnerException;
                 Directory.Delete(temp_path, true);
 

@@ -547,7 +547,7 @@ namespace POPCORN
             // A blank saved name keeps the resource default from the field initializer.
             if (!string.IsNullOrWhiteSpace(POPCORN.Properties.Settings.Default.ExtractOutputName))
                 OutputName = POPCORN.Properties.Settings.Default.ExtractOutputName;
-            // Mend: assigned MovieSource to itself; the saved source is meant, so the last source comes back.
+            // The last source comes back while its file exists.
             if (!string.IsNullOrWhiteSpace(POPCORN.Properties.Settings.Default.ExtractMovieSource) && File.Exists(POPCORN.Properties.Settings.Default.ExtractMovieSource))
                 MovieSource = POPCORN.Properties.Settings.Default.ExtractMovieSource;
             DestDir = POPCORN.Properties.Settings.Default.ExtractMovieDestFolderPath;
@@ -720,7 +720,7 @@ namespace POPCORN
                         throw task.Exception.InnerException;
                     }
                 }
-                // Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+                // The loop also ends when the task faults.
                 if (task.IsFaulted) throw task.Exception.InnerException;
                 // As in ShowPleaseWaitDialog, the returned Task is awaited, so the wait dialog is
                 // closed before the completion prompt appears.

@@ -39,7 +39,7 @@ namespace POPCORN
         public bool SaveButtonEnabled { get; set; }
         [Parameter]
         public EventCallback<bool> SaveButtonEnabledChanged { get; set; }
-        // Mend: the Save button had no click handler; the screen hands it that deck's save (SavePPT / SavePPTDest).
+        // The Save button's click: the screen hands in that deck's save (SavePPT / SavePPTDest).
         [Parameter]
         public Action SaveAction { get; set; }
 

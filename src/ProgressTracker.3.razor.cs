@@ -455,7 +455,7 @@ namespace POPCORN
                     // method returns while the dialog is still shown.
                     _ = Task.Run(async () =>
                     {
-                        // Mend: the run goes through the completion step of ProgressTracker.cs (move, usage, upload or completion dialog).
+                        // The run ends in the completion step (move, usage, upload or completion dialog).
                         await ConvertPowerPointToHTML(input_path, tmpOutputFileName);
                     });
 
@@ -473,8 +473,7 @@ namespace POPCORN
                  pleaseWaitDialog.HideDialogs();
              });
 
-            // Mend: the video path never built powerPointToMovie before Generate (ProgressTracker.6 shows the call),
-            // and the run goes through the completion step of ProgressTracker.cs.
+            // powerPointToMovie is built before the run, which ends in the completion step.
             powerPointToMovie = new PowerPointToMovie(input_path, outputFileName, IsMovieOutput, tmpTranslatedPowerpointOutputFileName, null, vttAlign, VttFileName, EmbedSubtitle && !AddVttNo, subtitleSize);
             _ = Task.Run(() =>
             {

@@ -12,8 +12,7 @@ namespace POPCORN
 {
 	public partial class ProgressTracker : ComponentBase
 	{
-		// Mend: the other fields this file declared repeat those of ProgressTracker.2/.3.razor.cs and
-		// are declared there only, so each member stands once.
+		// The screen's other fields are declared in ProgressTracker.2/.3.razor.cs.
 		private BlazorStrap.BSInput<string> vttFileNameInput;
 		public string translatedPowerpointOutputFileName;
 		private const string htmlStateWaiting = "waiting";

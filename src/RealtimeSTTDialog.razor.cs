@@ -20,7 +20,7 @@ using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.JSInterop;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-// Mended: NAudio's window-callback WaveIn is not served (NAudio.WinForms); WaveInEvent has the same DeviceCount/GetCapabilities.
+// NAudio's window-callback WaveIn (NAudio.WinForms) is not served; WaveInEvent has the same DeviceCount/GetCapabilities.
 using WaveIn = NAudio.Wave.WaveInEvent;
 using POPCORN.Properties;
 
@@ -376,8 +376,8 @@ namespace POPCORN
                 }
                 if (Auth.IsPayPerUse || Auth.CanUseSTTUnlimited)
                 {
-                    // Mended: the used time (fractional hours) is shown, as in SpeechToTextDialog;
-                    // it showed the limit. For example 2.05 gives 2 hours and "03" minutes.
+                    // The used time (fractional hours) is shown, as in SpeechToTextDialog. For
+                    // example 2.05 gives 2 hours and "03" minutes.
                     int maxhour = (int)appInfo.SpeechToTextUsedTime;
                     int maxmin = (int)((appInfo.SpeechToTextUsedTime - maxhour) * 60);
                     // Minutes are padded to two digits, so 5 becomes "05".
@@ -1841,8 +1841,8 @@ namespace POPCORN
                 AddToolbarItem(builder, 60, enabled, ConfirmCreateQA, CreateQAIcon, Resources.TextGeneratorCreateQA);
                 AddToolbarItem(builder, 70, enabled, ConfirmMakeQuestion, MakeQuestionIcon, Resources.TextGeneratorCreateQuestion);
             }
-            // Mended: the translate hand-off (ConfirmTranslateText -> translateAction) had no item;
-            // shown as in SpeechToTextDialog, when Auth.CanTranslateDocument allows it.
+            // The translate hand-off (ConfirmTranslateText -> translateAction), shown as in
+            // SpeechToTextDialog when Auth.CanTranslateDocument allows it.
             if (Auth.CanTranslateDocument)
             {
                 AddToolbarItem(builder, 80, enabled, ConfirmTranslateText, null, Resources.Translate);

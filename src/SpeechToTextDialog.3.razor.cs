@@ -1179,8 +1179,8 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
         {
             _progressString = value;
             // The setter may be called from conversion threads, so the dialog update is marshalled
-            // to the UI dispatcher. Mended: through the component's own (the same UI thread in
-            // the program), so the engines that report here run without WPF.
+            // through the component's own dispatcher (the UI thread in the program), so the
+            // engines that report here run without WPF.
             InvokeAsync(() =>
             {
                 pleaseWaitDialog.SetBody(_progressString, IsGoogle: false);

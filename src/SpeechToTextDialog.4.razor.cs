@@ -120,7 +120,6 @@ namespace POPCORN
                     {
                         try
                         {
-                            // Joined: the engines in .5 (ResourceService.ConvertToTextTask exists nowhere).
                             result = await ExecuteConversionAudio(language, temp, total, enable_punctuation);
                         }
                         catch (WebException ex)
@@ -368,7 +367,6 @@ namespace POPCORN
                     {
                         try
                         {
-                            // Joined: .6's ImageToText, now in .9 (ResourceService.ConvertImageToTextTask exists nowhere).
                             result = await ImageToText(language, temp);
                         }
                         catch (WebException ex)
@@ -511,7 +509,6 @@ namespace POPCORN
                     {
                         try
                         {
-                            // Joined: the call .7 made (ResourceService.ConvertPdfToTextTask exists nowhere).
                             result = Auth.UploadPdfToText(pass, temp);
                         }
                         catch (WebException ex)
@@ -654,7 +651,6 @@ namespace POPCORN
                     {
                         try
                         {
-                            // Joined: .8's Start, now in .9.
                             result = await Start(pass, language, temp);
                         }
                         catch (WebException ex)

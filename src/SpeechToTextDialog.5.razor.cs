@@ -23,8 +23,8 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
     /// <summary>
     /// Picks one of three paths: Speech SDK continuous recognition when setPunctuation is set, an
     /// uploaded AI job when useAI is set, or otherwise upload and download. total is the length in
-    /// seconds used as the progress denominator. Mended to return the text and let errors through
-    /// to ConvertToText (.4), which holds the one wait dialog, cancel and clean-up of the job.
+    /// seconds used as the progress denominator. Returns the text and lets errors through to
+    /// ConvertToText, which holds the one wait dialog, cancel and clean-up of the job.
     /// </summary>
     async Task<string> ExecuteConversionAudio(string language, string temp, double total, bool enable_punctuation)
     {

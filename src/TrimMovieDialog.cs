@@ -1231,7 +1231,7 @@ namespace POPCORN
 						throw exec.Exception!.InnerException!;
 					}
 				}
-				// Mend: the loop ends as soon as the task faults, so its fault check never ran and a failed ffmpeg was reported as completed.
+				// The loop also ends when the task faults.
 				if (exec.IsFaulted) throw exec.Exception!.InnerException!;
 				// このタスクの処理からは直接PleaseWaitDialogやOKダイアログを操作しないこと
 
