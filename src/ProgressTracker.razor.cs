@@ -12,7 +12,7 @@ namespace POPCORN
 {
 	public partial class ProgressTracker : ComponentBase
 	{
-		// The screen's other fields are declared in ProgressTracker.2/.3.razor.cs.
+		// The screen's other fields are declared in ProgressTracker.Steps/.Conversion.razor.cs.
 		private BlazorStrap.BSInput<string> vttFileNameInput;
 		public string translatedPowerpointOutputFileName;
 		private const string htmlStateWaiting = "waiting";

@@ -380,7 +380,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
             throw;
         }
         // The account refresh, outputText and the completion dialog that followed here are done
-        // once for every job by ShowResult (.9).
+        // once for every job by ShowResult (SpeechToTextDialog.ImageTextAndResult).
         return result;
     }
 }

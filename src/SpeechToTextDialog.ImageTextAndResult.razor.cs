@@ -6,15 +6,16 @@ using Microsoft.AspNetCore.Components;
 namespace POPCORN
 {
     /// <summary>
-    /// What the image and PDF jobs need from .6 (ImageToText), .7 and .8 (Start), which stay out of
-    /// the build: their cores, and the end they each had around them. The one wait dialog, cancel
-    /// and clean-up of a job is ConvertImageToText / ConvertPdfImageToText (.4).
+    /// What the image and PDF jobs need from SpeechToTextDialog.ImageAndGlossaryBatch (ImageToText),
+    /// .PdfText and .PdfImageText (Start), which stay out of the build: their cores, and the end
+    /// they each had around them. The one wait dialog, cancel and clean-up of a job is
+    /// ConvertImageToText / ConvertPdfImageToText (SpeechToTextDialog.Conversions).
     /// </summary>
     public partial class SpeechToTextDialog
     {
         /// <summary>
         /// Uploads the image for the given language, polls the background job until it leaves
-        /// "running" and returns its text (from .6).
+        /// "running" and returns its text (from .ImageAndGlossaryBatch).
         /// </summary>
         private async Task<string> ImageToText(string language, string temp)
         {
@@ -47,7 +48,7 @@ namespace POPCORN
 
         /// <summary>
         /// Uploads the PDF to be read as images, polls the job with its page count and returns
-        /// its text (from .8).
+        /// its text (from .PdfImageText).
         /// </summary>
         public async Task<string> Start(string pass, string language, string temp)
         {
@@ -82,7 +83,8 @@ namespace POPCORN
 
         /// <summary>
         /// Puts a line break after each sentence mark and writes the text to the chosen .txt, as
-        /// .6, .7 and .8 each did when their job succeeded. Returns the text with the breaks.
+        /// .ImageAndGlossaryBatch, .PdfText and .PdfImageText each did when their job succeeded.
+        /// Returns the text with the breaks.
         /// </summary>
         private string SaveText(string result)
         {
@@ -113,9 +115,10 @@ namespace POPCORN
         }
 
         /// <summary>
-        /// The end of every job, after the wait dialog has closed (as .5, .6, .7 and .8 each had
-        /// it): the text goes to the output box, the quota lines are read again and, on success,
-        /// the completion dialog is shown.
+        /// The end of every job, after the wait dialog has closed (as .SoundToText,
+        /// .ImageAndGlossaryBatch, .PdfText and .PdfImageText each had it): the text goes to the
+        /// output box, the quota lines are read again and, on success, the completion dialog is
+        /// shown.
         /// </summary>
         private Task ShowResult(bool succeed, string result)
         {

@@ -30,8 +30,8 @@ namespace POPCORN
         OKDialogProps okDialogProps { get; set; } = new OKDialogProps();
         ConfirmDialogProps confirmDialogProps { get; set; } = new ConfirmDialogProps();
 
-        // The repeats of .3's and .1's members that stood here are gone: .3's copies stay (its
-        // parameters are the ones ToolIndex passes).
+        // The other members of the dialog stand in SpeechToTextDialog.Form and
+        // SpeechToTextDialog.razor.cs (its parameters are the ones ToolIndex passes).
         private string _progressString = "";
 
         /// <summary>
@@ -618,7 +618,7 @@ namespace POPCORN
         }
 
         /// <summary>
-        /// Same flow as ConvertPdfToText. It differs only in the job it runs: .8's Start, which
+        /// Same flow as ConvertPdfToText. It differs only in the job it runs: Start, which
         /// reads the pages as images.
         /// </summary>
         public async void ConvertPdfImageToText()
