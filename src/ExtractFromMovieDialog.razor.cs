@@ -827,10 +827,10 @@ namespace POPCORN
             }
 
             //出力ファイル名に禁止文字がないか
-            var fRegex = Path.GetInvalidFileNameChars();
+            var invalidFileNameChars = Path.GetInvalidFileNameChars();
             // Only the file-name part is checked; DestDir has already been confirmed to exist
             // above.
-            if (Path.GetFileName(DestFileName).IndexOfAny(fRegex) >= 0)
+            if (Path.GetFileName(DestFileName).IndexOfAny(invalidFileNameChars) >= 0)
             {
                 errorMessage = POPCORN.Properties.Resources.CommonRegexError.Replace("filename",
                                    POPCORN.Properties.Resources.CommonOutputFilename) + "<br>/\"<>?[]:｜*, '~$";

@@ -360,15 +360,15 @@ namespace POPCORN
                 // one slide, or it throws.
                 pptpre.Slides[1].Shapes.AddLine(0, 0, 1, 1).Delete();
 
-                var proper = pptpre.CustomDocumentProperties;
+                var customProperties = pptpre.CustomDocumentProperties;
                 foreach (var item in newCustomParams)
                 {
                     // Delete throws when the property does not exist. That is ignored, so each key
                     // is replaced or created. Stored properties whose keys are not passed in are
                     // kept.
-                    try { proper[item.Key].Delete(); } catch { }
+                    try { customProperties[item.Key].Delete(); } catch { }
                     // Every value is stored as a string property, not linked to content.
-                    proper.Add(item.Key, false, MsoDocProperties.msoPropertyTypeString, item.Value);
+                    customProperties.Add(item.Key, false, MsoDocProperties.msoPropertyTypeString, item.Value);
                 }
                 pptpre.Save();
             }
@@ -408,8 +408,8 @@ namespace POPCORN
 
         public void LoadCustomParams(Presentation pptpre)
         {
-            var proper = pptpre.CustomDocumentProperties;
-            foreach (var item in proper)
+            var customProperties = pptpre.CustomDocumentProperties;
+            foreach (var item in customProperties)
             {
                 try
                 {

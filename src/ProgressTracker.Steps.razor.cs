@@ -699,14 +699,14 @@ namespace POPCORN
             // asks first. Answering No only releases the guard and stays on the current step.
             if (SelectedCarouselIndex == 3 && SaveButtonEnabled)
             {
-                ConformStepNotSaving(index, action, () =>
+                ConfirmStepWithoutSaving(index, action, () =>
                 {
                     duplicatingBlocks = false;
                 });
             }
             else if (SelectedCarouselIndex == 4 && SaveButtonEnabledDest)
             {
-                ConformStepNotSaving(index, action, () =>
+                ConfirmStepWithoutSaving(index, action, () =>
                 {
                     duplicatingBlocks = false;
                 });
@@ -738,7 +738,7 @@ namespace POPCORN
             }
         }
 
-        private void ConformStepNotSaving(int index, Action action, Action noAction)
+        private void ConfirmStepWithoutSaving(int index, Action action, Action noAction)
         {
             confirmDialogYesNo.Show(new ConfirmDialogProps()
             {

@@ -48,7 +48,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                 var recognizer = new SpeechRecognizer(config, audioConfig);
                 var stopRecognition = new TaskCompletionSource<int>();
 
-                var dd = TimeSpan.Zero;
+                var recognizedDuration = TimeSpan.Zero;
 
                 // Subscribes to events.
                 token.ThrowIfCancellationRequested();
@@ -64,11 +64,11 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                         return;
                     }
 
-                    // Interim results add to a copy of dd, so partial hypotheses move the progress
-                    // ahead without being counted twice. With 30 s recognized, a 5 s hypothesis
-                    // and total 140, this shows 25.0%.
-                    var cc = dd.Add(e1.Result.Duration);
-                    double progress = cc.TotalSeconds * 100 / total;
+                    // Interim results add to a copy of recognizedDuration, so partial hypotheses
+                    // move the progress ahead without being counted twice. With 30 s recognized,
+                    // a 5 s hypothesis and total 140, this shows 25.0%.
+                    var progressDuration = recognizedDuration.Add(e1.Result.Duration);
+                    double progress = progressDuration.TotalSeconds * 100 / total;
                     progressString = POPCORN.Properties.Resources.SpeechToTextConverting + progress.ToString("F1") + "%";
                 };
 
@@ -86,10 +86,10 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                         // Recognized segments are concatenated with no separator. NoMatch segments
                         // add nothing.
                         result += e1.Result.Text;
-                        // Only final results advance dd, so dd is the summed length of the
-                        // recognized segments and the base for later interim progress.
-                        dd = dd.Add(e1.Result.Duration);
-                        double progress = dd.TotalSeconds * 100 / total;
+                        // Only final results advance recognizedDuration, so it is the summed length
+                        // of the recognized segments and the base for later interim progress.
+                        recognizedDuration = recognizedDuration.Add(e1.Result.Duration);
+                        double progress = recognizedDuration.TotalSeconds * 100 / total;
                         progressString = POPCORN.Properties.Resources.SpeechToTextConverting + progress.ToString("F1") + "%";
                         Global.Log.Info(progress.ToString("F1") + "% RECOGNIZED Text: " + e1.Result.Text);
                     }

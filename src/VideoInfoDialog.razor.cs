@@ -399,15 +399,15 @@ namespace POPCORN
                             // Keeps the path relative to the chosen folder by removing the folder
                             // text and the separator after it. For example, folder "C:\V" and file
                             // "C:\V\a.mp4" give "\a.mp4", then "a.mp4".
-                            var fn = source.Replace(selectedPath!, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                            var relativePath = source.Replace(selectedPath!, "").TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                             // Only the FFMpeg call is guarded. A missing bit_rate key, or a value
                             // that is not an Int32, faults the scan task and stops it at that
                             // file.
-                            var fs = dic["bit_rate"];
+                            var bitRate = dic["bit_rate"];
                             // Treats bit_rate as bits per second. Integer division truncates, and
                             // "#,0" adds group separators, so "1536999" becomes "1,536 kbps".
-                            var mi = String.Format("{0:#,0}" + " kbps", Convert.ToInt32(fs) / 1000);
-                            MovieInfos.Add(new(fn, mi));
+                            var bitRateText = String.Format("{0:#,0}" + " kbps", Convert.ToInt32(bitRate) / 1000);
+                            MovieInfos.Add(new(relativePath, bitRateText));
                             // Cancellation is checked only after the current file's row has been
                             // added. Rows already in MovieInfos stay and are shown when the dialog
                             // closes.
