@@ -847,10 +847,9 @@ namespace POPCORN
                     if (ofd.ShowDialog() == true)
                     {
                         selectedInputFile = ofd.FileName;
-                        var sl = File.ReadAllText(selectedInputFile);
                         // Every U+FEFF byte order mark is stripped, not just a leading one, so the
                         // BOM never reaches the service.
-                        inputText = sl.Replace("\uFEFF", "");
+                        inputText = File.ReadAllText(selectedInputFile).Replace("\uFEFF", "");
                     }
 
                     disableInputs = false;
@@ -1396,8 +1395,7 @@ namespace POPCORN
                         }
                         if (backProResponse.status == "success")
                         {
-                            var rsp = Auth.GetBackProcessTextResult(id);
-                            result = rsp.result;
+                            result = Auth.GetBackProcessTextResult(id).result;
                             // Usage figures are refreshed only after a successful run, so the
                             // header shows the new count.
                             appInfo = Auth.GetAppInfo();

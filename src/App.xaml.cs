@@ -43,8 +43,7 @@ namespace POPCORN
         public static string UserName { get; set; }
         private void Application_Startup(object sender, StartupEventArgs e)
         {
-            var Loglevel = "INFO";
-            Global.Log.Activate(Loglevel);
+            Global.Log.Activate("INFO");
             #region set db settings
 
             // Where App.xaml already defines a resource with the same name, that resource wins and

@@ -431,8 +431,7 @@ namespace POPCORN
                         // is "" and nothing is killed.
                         if (FFMpeg.Processes.ContainsKey(arguments))
                         {
-                            var delprocess = FFMpeg.Processes[arguments];
-                            delprocess.Kill();
+                            FFMpeg.Processes[arguments].Kill();
                             FFMpeg.Processes.Remove(arguments);
                         }
                     }

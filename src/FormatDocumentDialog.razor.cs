@@ -132,8 +132,7 @@ namespace POPCORN
                 {
                     if (!string.IsNullOrEmpty(selectedInputFile))
                     {
-                        var f1 = Path.GetFileNameWithoutExtension(selectedInputFile);
-                        return $"{f1}_format.txt";
+                        return $"{Path.GetFileNameWithoutExtension(selectedInputFile)}_format.txt";
                     }
                     else
                     {
@@ -527,8 +526,7 @@ namespace POPCORN
                         }
                         if (response.status == "success")
                         {
-                            BackGroundTextResultResponse r = Auth.GetBackProcessTextResult(backProcessTextId);
-                            result = r.result;
+                            result = Auth.GetBackProcessTextResult(backProcessTextId).result;
                             // Refreshes usage so the character count shown reflects this job.
                             appInfo = Auth.GetAppInfo();
                         }

@@ -561,8 +561,7 @@ namespace POPCORN
             Request = Requests.GetAzureKeyAndRegion;
 
             // false keeps the raw response body out of the log. The parsed object is still logged.
-            AzureKeyResponse azureKeyResponse = Get<AzureKeyResponse>(false);
-            return azureKeyResponse;
+            return Get<AzureKeyResponse>(false);
         }
 
         /// <summary>
@@ -932,8 +931,7 @@ namespace POPCORN
         {
             Request = Requests.AppInfo;
 
-            AppInfoResponse infoResponse = Get<AppInfoResponse>();
-            return infoResponse;
+            return Get<AppInfoResponse>();
         }
 
         public string DictionaryConvert(Dictionary<string, string> param)

@@ -491,8 +491,8 @@ namespace POPCORN
                 return;
             }
 
-            var Speed = (double)_VoiceAndPitchRow.Speed;
-            var Pitch = (double)_VoiceAndPitchRow.Pitch;
+            var Speed = _VoiceAndPitchRow.Speed;
+            var Pitch = _VoiceAndPitchRow.Pitch;
             // Speech cloud voices take their speed and pitch from the R fields instead of the
             // integer fields.
             if (IsSpeechCloud)

@@ -516,7 +516,7 @@ namespace POPCORN
                 {
                     Properties.Settings.Default.ServerAddr = ServerAddr;
                     Properties.Settings.Default.textBoxProxyAddress = textBoxProxyAddress;
-                    Properties.Settings.Default.numericUpDownProxyPort = Convert.ToInt32(numericUpDownProxyPort);
+                    Properties.Settings.Default.numericUpDownProxyPort = numericUpDownProxyPort;
                     Properties.Settings.Default.checkBoxUseProxyCert = checkBoxUseProxyCert;
                     Properties.Settings.Default.textBoxProxyAccount = textBoxProxyAccount;
                     // The field holds the plain password (decrypted at construction), so it is
@@ -534,7 +534,7 @@ namespace POPCORN
                     // stored there in its encrypted form too, never in plain text.
                     System.Windows.Application.Current.Resources["ServerAddr"] = ServerAddr;
                     System.Windows.Application.Current.Resources["textBoxProxyAddress"] = textBoxProxyAddress;
-                    System.Windows.Application.Current.Resources["numericUpDownProxyPort"] = Convert.ToInt32(numericUpDownProxyPort);
+                    System.Windows.Application.Current.Resources["numericUpDownProxyPort"] = numericUpDownProxyPort;
                     System.Windows.Application.Current.Resources["checkBoxUseProxyCert"] = checkBoxUseProxyCert;
                     System.Windows.Application.Current.Resources["textBoxProxyAccount"] = textBoxProxyAccount;
                     System.Windows.Application.Current.Resources["textBoxProxyPassword"] = Global.Encrypt(textBoxProxyPassword);

@@ -376,8 +376,7 @@ namespace POPCORN
             // ファイル名を生成
             string fileName = this.video!.Name + ".png";
             // ファイル名が WindowsOS のファイル名の制約を満たしていない場合は置換する
-            var i = Path.GetInvalidFileNameChars();
-            foreach (char cInvalidChar in i)
+            foreach (char cInvalidChar in Path.GetInvalidFileNameChars())
             {
                 fileName = fileName.Replace(cInvalidChar, '_');
             }

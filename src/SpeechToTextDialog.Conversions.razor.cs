@@ -105,8 +105,7 @@ namespace POPCORN
             FFMpeg.ExecuteProcess(FFMpeg.FfmpegPath, $"-y -i \"{sourceFilePath}\"{convert}\"{temp}\"");
             // The duration is read from the converted file, not the source. It is parsed here,
             // before the background task starts, because the finally block needs it for billing.
-            Dictionary<string, string> tmp = FFMpeg.GetMovieInfo(temp);
-            double total = double.Parse(tmp["duration"], System.Globalization.CultureInfo.InvariantCulture);
+            double total = double.Parse(FFMpeg.GetMovieInfo(temp)["duration"], System.Globalization.CultureInfo.InvariantCulture);
             bool succeed = true;
 
             // Moves the service call and polling off the caller's thread. The one-millisecond

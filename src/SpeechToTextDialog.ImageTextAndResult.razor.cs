@@ -40,8 +40,7 @@ namespace POPCORN
             // the server's ErrorMessage.
             if (bRes.status == "success")
             {
-                BackGroundTextResultResponse textResult = Auth.GetBackProcessTextResult(pass);
-                return textResult.result;
+                return Auth.GetBackProcessTextResult(pass).result;
             }
             throw new Exception(bRes.ErrorMessage);
         }

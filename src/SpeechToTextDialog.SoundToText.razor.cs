@@ -239,8 +239,7 @@ public partial class SpeechToTextDialog : ComponentBase, IDisposable
                             {
                                 if (speakerDict.Values.Contains(res.speaker) == true)
                                 {
-                                    var temp2 = speakerDict.FirstOrDefault(v => v.Value == res.speaker);
-                                    speakerNo = temp2.Key;
+                                    speakerNo = speakerDict.FirstOrDefault(v => v.Value == res.speaker).Key;
                                 }
                                 else
                                 {

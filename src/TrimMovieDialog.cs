@@ -579,8 +579,7 @@ namespace POPCORN
 				// is known, at or below it. Example: start 4 and duration 10, setting 2 gives 4
 				// and setting 11.5 gives 10.
 				var roundedValue = Math.Round(value, 3);
-				var bottomLimitValue = Math.Max(roundedValue, _trimVideoStartPoint);
-				var validValue = bottomLimitValue;
+				var validValue = Math.Max(roundedValue, _trimVideoStartPoint);
 				if (movieDuration > 0)
 				{
 					validValue = Math.Min(validValue, movieDuration);

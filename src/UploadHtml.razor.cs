@@ -368,8 +368,7 @@ namespace POPCORN
         {
             if (createdHtmlPath.EndsWith(".zip"))
             {
-                var htmlPreview = new HTMLPreviewWindow(createdHtmlPath);
-                htmlPreview.Show();
+                new HTMLPreviewWindow(createdHtmlPath).Show();
             }
             else
             {

@@ -390,8 +390,7 @@ namespace POPCORN
             // Global.ProcessStart.
             if (createdVideoPath.EndsWith(".zip"))
             {
-                var previewInDesignMode = new HTMLPreviewWindow(createdVideoPath);
-                previewInDesignMode.Show();
+                new HTMLPreviewWindow(createdVideoPath).Show();
             }
             else
             {
