@@ -315,7 +315,7 @@ namespace POPCORN
                     {
                         col.OpenComponent<BSInput<double>>(107);
                         col.AddAttribute(108, "InputType", InputType.Number);
-                        col.AddAttribute(109, "size", BlazorStrap.Size.Small); // mend: the enum value, not its name as a string (Size is typed)
+                        col.AddAttribute(109, "size", BlazorStrap.Size.Small);
                         col.AddAttribute(110, "step", "0.001");
                         col.AddAttribute(111, "min", "0");
                         col.AddAttribute(112, "Value", section.StartTime);
@@ -331,7 +331,7 @@ namespace POPCORN
                     {
                         col.OpenComponent<BSInput<double>>(119);
                         col.AddAttribute(120, "InputType", InputType.Number);
-                        col.AddAttribute(121, "size", BlazorStrap.Size.Small); // mend: the enum value, as above
+                        col.AddAttribute(121, "size", BlazorStrap.Size.Small);
                         col.AddAttribute(122, "step", "0.001");
                         col.AddAttribute(123, "min", "0.001");
                         col.AddAttribute(124, "Value", section.Duration);

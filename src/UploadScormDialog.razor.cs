@@ -247,7 +247,7 @@ public class UploadScormDialog : ComponentBase, IAsyncDisposable
                     UpdateCreateButtonDisabledState();
                     StateHasChanged();
                 }));
-                col.AddAttribute(191, "Size", BlazorStrap.Size.Small); // mend: the enum value, not its name as a string (Size is typed)
+                col.AddAttribute(191, "Size", BlazorStrap.Size.Small);
                 col.AddAttribute(192, "Value", OutputFileName);
                 col.AddAttribute(193, "ValueChanged", EventCallback.Factory.Create<string>(this, value => OutputFileName = value));
                 col.AddAttribute(194, "ValueExpression", (Expression<Func<string>>)(() => OutputFileName));
@@ -398,7 +398,7 @@ public class UploadScormDialog : ComponentBase, IAsyncDisposable
                     StateHasChanged();
                 }));
                 col.AddAttribute(118, "placeholder", Properties.Resources.ChapterTitlePlaceholder);
-                col.AddAttribute(119, "Size", BlazorStrap.Size.Small); // mend: the enum value, as above
+                col.AddAttribute(119, "Size", BlazorStrap.Size.Small);
                 col.AddAttribute(120, "Value", video.ChapterTitle);
                 col.AddAttribute(121, "ValueChanged", EventCallback.Factory.Create<string>(this, value => video.ChapterTitle = value));
                 col.AddAttribute(122, "ValueExpression", (Expression<Func<string>>)(() => video.ChapterTitle));
