@@ -342,7 +342,7 @@ namespace POPCORN
                     outputFileTypeStr = (AddVttNo || EmbedSubtitle) ? "MP4(mp4)|*.mp4" : "MP4(zip)|*.zip";
                     break;
                 case ".wmv":
-                    outputFileTypeStr = "WMV(mmv)|*.wmv";
+                    outputFileTypeStr = "WMV(wmv)|*.wmv";
                     break;
                 case ".scorm.zip":
                     outputFileTypeStr = "SCORM1.2(zip)|*.zip";
