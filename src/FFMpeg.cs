@@ -156,9 +156,10 @@ namespace POPCORN
             {
                 if (i.Contains('='))
                 {
-                    info[i.Split('=')[0]] = i.Split('=')[1];
-                    if (i.Split('=')[0] == "codec_name") codecName = i.Split('=')[1];
-                    if (i.Split('=')[0] == "codec_type") info["codec_name_" + i.Split('=')[1]] = codecName;
+                    var pair = i.Split('=');
+                    info[pair[0]] = pair[1];
+                    if (pair[0] == "codec_name") codecName = pair[1];
+                    if (pair[0] == "codec_type") info["codec_name_" + pair[1]] = codecName;
                 }
             }
             return info;
