@@ -331,9 +331,6 @@ namespace POPCORN
                 {
                     Application.Current.Dispatcher.Invoke(() => {
                         SelectedPowerPoint.SaveAllNotes(SelectedPPTFilePath); 
-                        // The flag is reset only after SaveAllNotes returns, so a second click during
-                        // the save is dropped.
-                        duplicatingBlocks = false;
                         SaveButtonEnabled = false;
                         root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
                     }
@@ -346,6 +343,8 @@ namespace POPCORN
             }
             finally
             {
+                // The flag is reset only after SaveAllNotes has returned or failed, so a second
+                // click during the save is dropped.
                 duplicatingBlocks = false;
             }
             StateHasChanged();
@@ -361,7 +360,6 @@ namespace POPCORN
                     Application.Current.Dispatcher.Invoke(() => 
                     {
                         SelectedPowerPointDest.SaveAllNotes(SelectedPPTFilePathDest); 
-                        duplicatingBlocks = false;
                         SaveButtonEnabledDest = false;
                         root.confirmAppExitDialog.ConfirmCloseWithoutSavePowerPoint = SaveButtonEnabled || SaveButtonEnabledDest;
                     }
