@@ -1315,12 +1315,17 @@ namespace POPCORN
                             try
                             {
                                 // This blocks until the response stream ends, which happens after
-                                // the request stream is completed. Errors from the reader are
-                                // swallowed, so the loop goes on to the next call or checks the
-                                // token.
+                                // the request stream is completed. An error from the reader stops
+                                // this call's timer and recorder and goes on to the outer catch,
+                                // which shows it and stops the session.
                                 responseReaderTask.Wait();
                             }
-                            catch { }
+                            catch (AggregateException ex)
+                            {
+                                timer.Dispose();
+                                recorder.Stop();
+                                throw ex.InnerException;
+                            }
                             // Clearing IsBusy here releases the wait loop in Stop. That loop ends
                             // only when the recognition path sets IsBusy back to false.
                             if (token.IsCancellationRequested)
