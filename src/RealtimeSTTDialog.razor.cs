@@ -908,6 +908,11 @@ namespace POPCORN
                             {
                                 ConvertToText();
                             });
+                        },
+                        NoAction = () =>
+                        {
+                            converting = false;
+                            StateHasChanged();
                         }
                     });
                 }
@@ -919,10 +924,26 @@ namespace POPCORN
                         Body = Resources.TranslateDocDeleteDir.Replace("Pathname", selectedTextFile),
                         ConfirmedAction = () =>
                         {
+                            try
+                            {
+                                Directory.Delete(selectedTextFile, true);
+                            }
+                            catch (Exception e)
+                            {
+                                Global.Log.Error(e);
+                                converting = false;
+                                ShowCommonErrorDialog(e.Message);
+                                return;
+                            }
                             Task.Run(() =>
                             {
                                 ConvertToText();
                             });
+                        },
+                        NoAction = () =>
+                        {
+                            converting = false;
+                            StateHasChanged();
                         }
                     });
                 }
