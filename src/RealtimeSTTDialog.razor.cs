@@ -557,8 +557,8 @@ namespace POPCORN
                         }
                         finally
                         {
-                            // 入力欄を更新
-                            outputText = result;
+                            // 入力欄を更新 (on failure or cancel, result is empty and the text is kept)
+                            if (succeed) outputText = result;
                             // The file is written only when there is converted text. An existing
                             // file is replaced through a temporary file, as in Stop.
                             if (!string.IsNullOrEmpty(selectedTextFile) && !string.IsNullOrEmpty(result))
@@ -578,7 +578,7 @@ namespace POPCORN
                             }
                             await Application.Current.Dispatcher.Invoke(async () =>
                             {
-                                outputText = result;
+                                if (succeed) outputText = result;
                                 await pleaseWaitDialog.CloseAsync();
                                 if (succeed == true)
                                 {
