@@ -21,6 +21,24 @@ namespace POPCORN
             await JS.InvokeVoidAsync("ShowConfirmAppExitDialog");
 
         }
+
+        /// <summary>
+        /// The session is ended only once the user has chosen to exit; Cancel keeps it.
+        /// </summary>
+        private void Exit()
+        {
+            if (Auth.HasActiveSession)
+            {
+                try
+                {
+                    // A logout failure is ignored so the program still exits.
+                    Auth.Logout();
+                }
+                catch { }
+            }
+            Global.AppExit();
+        }
+
         private async void Cancel()
         {
             await JS.InvokeVoidAsync("closeDialog", confirmExitDialogElement);
@@ -55,15 +73,6 @@ namespace POPCORN
             // directly.
             if (WindowStateService.Value)
             {
-                if (Auth.HasActiveSession)
-                {
-                    try
-                    {
-                        // A logout failure is ignored so the exit dialog still opens.
-                        Auth.Logout();
-                    }
-                    catch { }
-                }
                 WindowStateService.UnSetAppClosingEvent();
                 ConfirmExit();
                 StateHasChanged();

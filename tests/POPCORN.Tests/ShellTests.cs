@@ -32,6 +32,21 @@ namespace POPCORN.Tests
             Assert.True(Called("closeDialog"));
         }
 
+        // Closing the window asks first; Cancel keeps the program and its session.
+        [Fact]
+        public void ClosingAsksFirstAndCancelKeepsTheSession()
+        {
+            server.SignIn();
+            Services.AddSingleton<WindowStateService>();
+            var dialog = Render<ConfirmAppExitDialog>();
+            dialog.InvokeAsync(Services.GetRequiredService<WindowStateService>().SetAppClosingEvent);
+            Assert.True(Called("ShowConfirmAppExitDialog"));
+
+            dialog.FindAll("button")[1].Click();
+            Assert.True(Called("closeDialog"));
+            Assert.True(Auth.HasActiveSession);
+        }
+
         // The dialogs open after a short delay, outside a render.
         bool Called(string function) => SpinWait.SpinUntil(() => JSInterop.Invocations.Any(i => i.Identifier == function), 5000);
     }
