@@ -561,9 +561,9 @@ namespace POPCORN
             // プログレスカウンターが動く間はループ
             while (!t.IsCompleted && !t.IsFaulted && !t.IsCanceled)//Task state is completed or faulted
             {
-                // Cancel and the throw happen only when the dialog reports a cancel and the token
-                // has not been cancelled yet.
-                if (!cts.IsCancellationRequested && pleaseWaitDialog.Canceled)
+                // The dialog's cancel callback may already have cancelled the token; the throw
+                // ends the wait either way.
+                if (pleaseWaitDialog.Canceled)
                 {
                     //処理が完了していない場合、中断指示を送ってタスクを終了させる
                     cts.Cancel();
@@ -579,6 +579,8 @@ namespace POPCORN
                 }
 
             }
+            // The loop also ends when the task faults.
+            if (t.IsFaulted) throw t.Exception.InnerException;
 
             string tmpString = "";
 
@@ -611,7 +613,7 @@ namespace POPCORN
                         // ends in a WebException still uses up its 15 seconds of the limit.
                         waitingLimit -= waitingTime;
 
-                        await Task.Delay(waitingTime);
+                        await Task.Delay(waitingTime, token);
 
                         resp = apiReq.RequestPPtoHtml(Path.GetFileName(SelectedPPTFilePath.Trim()), guid, display_note, null, downloadPath);
 
@@ -654,12 +656,14 @@ namespace POPCORN
                         throw;
                     }
                 }
+                // The limit ran out before the service reported the conversion finished.
+                if (resp.Status != htmlStateFinished) throw new TimeoutException();
             });
 
             // プログレスカウンターが動く間はループ
             while (!t.IsCompleted && !t.IsFaulted && !t.IsCanceled)//Task state is completed or faulted
             {
-                if (!cts.IsCancellationRequested && pleaseWaitDialog.Canceled)
+                if (pleaseWaitDialog.Canceled)
                 {
                     //処理が完了していない場合、中断指示を送ってタスクを終了させる
                     cts.Cancel();
@@ -675,6 +679,8 @@ namespace POPCORN
                 }
 
             }
+            // The loop also ends when the task faults.
+            if (t.IsFaulted) throw t.Exception.InnerException;
 
             // 解凍
             var tmpDownloadedDir = System.IO.Path.Combine(tmpPath, Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(outputFileName)));
