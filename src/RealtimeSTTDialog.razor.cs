@@ -561,20 +561,30 @@ namespace POPCORN
                             if (succeed) outputText = result;
                             // The file is written only when there is converted text. An existing
                             // file is replaced through a temporary file, as in Stop.
-                            if (!string.IsNullOrEmpty(selectedTextFile) && !string.IsNullOrEmpty(result))
+                            // A write that fails is reported, and the cleanup below still runs.
+                            try
                             {
-                                string createdFile = selectedTextFile.Trim();
-                                if (File.Exists(createdFile))
+                                if (!string.IsNullOrEmpty(selectedTextFile) && !string.IsNullOrEmpty(result))
                                 {
-                                    string tempf = Path.GetTempFileName();
-                                    file_write(result, tempf);
-                                    File.Delete(createdFile);
-                                    File.Move(tempf, createdFile);
+                                    string createdFile = selectedTextFile.Trim();
+                                    if (File.Exists(createdFile))
+                                    {
+                                        string tempf = Path.GetTempFileName();
+                                        file_write(result, tempf);
+                                        File.Delete(createdFile);
+                                        File.Move(tempf, createdFile);
+                                    }
+                                    else
+                                    {
+                                        file_write(result, createdFile);
+                                    }
                                 }
-                                else
-                                {
-                                    file_write(result, createdFile);
-                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                succeed = false;
+                                Global.Log.Error(ex);
+                                ShowCommonErrorDialog(ex.Message);
                             }
                             await Application.Current.Dispatcher.Invoke(async () =>
                             {

@@ -257,31 +257,41 @@ namespace POPCORN
                             ShowCommonErrorDialog(ex.Message);
                         }
 
-                        // The dictionary step only runs with punctuation on. Its language codes
-                        // differ from the tags: ja→JA, en→EN, zh→CH. Any other language is passed
-                        // as the full sourceLang tag.
-                        result = ConvertByDictionary(language, result);
-                        if (!string.IsNullOrEmpty(result))
+                        // A dictionary or write failure is reported, and the cleanup below still runs.
+                        try
                         {
-                            // Breaks the line after each sentence end. Every '.' matches, so "a.b"
-                            // becomes "a.\r\nb" and "3.5" is split too.
-                            result = result.Replace("。", "。\r\n").Replace("?", "?\r\n").Replace("!", "!\r\n").Replace(".", ".\r\n");
+                            // The dictionary step only runs with punctuation on. Its language codes
+                            // differ from the tags: ja→JA, en→EN, zh→CH. Any other language is passed
+                            // as the full sourceLang tag.
+                            result = ConvertByDictionary(language, result);
+                            if (!string.IsNullOrEmpty(result))
+                            {
+                                // Breaks the line after each sentence end. Every '.' matches, so "a.b"
+                                // becomes "a.\r\nb" and "3.5" is split too.
+                                result = result.Replace("。", "。\r\n").Replace("?", "?\r\n").Replace("!", "!\r\n").Replace(".", ".\r\n");
+                            }
+                            if (!string.IsNullOrEmpty(selectedTextFile))
+                            {
+                                // The full text goes to a temp file first. The old file is deleted and
+                                // replaced only after that write returns.
+                                if (File.Exists(selectedTextFile))
+                                {
+                                    string tfile = Path.GetTempFileName();
+                                    file_write(result, tfile);
+                                    File.Delete(selectedTextFile);
+                                    File.Move(tfile, selectedTextFile);
+                                }
+                                else
+                                {
+                                    file_write(result, selectedTextFile);
+                                }
+                            }
                         }
-                        if (!string.IsNullOrEmpty(selectedTextFile))
+                        catch (Exception ex)
                         {
-                            // The full text goes to a temp file first. The old file is deleted and
-                            // replaced only after that write returns.
-                            if (File.Exists(selectedTextFile))
-                            {
-                                string tfile = Path.GetTempFileName();
-                                file_write(result, tfile);
-                                File.Delete(selectedTextFile);
-                                File.Move(tfile, selectedTextFile);
-                            }
-                            else
-                            {
-                                file_write(result, selectedTextFile);
-                            }
+                            succeed = false;
+                            Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
                         }
                     }
                     // Removes the temp folder whatever the outcome. Later runs in this dialog
@@ -457,7 +467,17 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        result = SaveText(result);
+                        // A write that fails is reported, and the cleanup below still runs.
+                        try
+                        {
+                            result = SaveText(result);
+                        }
+                        catch (Exception ex)
+                        {
+                            succeed = false;
+                            Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
+                        }
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
@@ -599,7 +619,17 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        result = SaveText(result);
+                        // A write that fails is reported, and the cleanup below still runs.
+                        try
+                        {
+                            result = SaveText(result);
+                        }
+                        catch (Exception ex)
+                        {
+                            succeed = false;
+                            Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
+                        }
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
@@ -741,7 +771,17 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        result = SaveText(result);
+                        // A write that fails is reported, and the cleanup below still runs.
+                        try
+                        {
+                            result = SaveText(result);
+                        }
+                        catch (Exception ex)
+                        {
+                            succeed = false;
+                            Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
+                        }
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>

@@ -159,22 +159,32 @@ namespace POPCORN
                             result = result.Replace("。", "。\r\n").Replace("?", "?\r\n").Replace("!", "!\r\n").Replace(".", ".\r\n");
                         }
 
-                        if (!string.IsNullOrEmpty(selectedTextFile))
+                        // A write that fails is reported, and the cleanup below still runs.
+                        try
                         {
-                            // When the target already exists, the text goes to a temp file first
-                            // and replaces the target afterwards. If file_write throws, the
-                            // existing file is left as it was.
-                            if (System.IO.File.Exists(selectedTextFile))
+                            if (!string.IsNullOrEmpty(selectedTextFile))
                             {
-                                string tempTemp = Path.GetTempFileName();
-                                file_write(result, tempTemp);
+                                // When the target already exists, the text goes to a temp file first
+                                // and replaces the target afterwards. If file_write throws, the
+                                // existing file is left as it was.
+                                if (System.IO.File.Exists(selectedTextFile))
+                                {
+                                    string tempTemp = Path.GetTempFileName();
+                                    file_write(result, tempTemp);
 
-                                System.IO.File.Delete(selectedTextFile);
-                                System.IO.File.Move(tempTemp, selectedTextFile);
-                            } else
-                            {
-                                file_write(result, selectedTextFile);
+                                    System.IO.File.Delete(selectedTextFile);
+                                    System.IO.File.Move(tempTemp, selectedTextFile);
+                                } else
+                                {
+                                    file_write(result, selectedTextFile);
+                                }
                             }
+                        }
+                        catch (Exception ex)
+                        {
+                            succeed = false;
+                            Global.Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
                         }
                     }
 
@@ -596,19 +606,29 @@ namespace POPCORN
                         result = result.Replace("。", "。\r\n").Replace("?", "?\r\n").Replace("!", "!\r\n").Replace(".", ".\r\n");
                     }
 
-                    if (!string.IsNullOrEmpty(selectedTextFile))
+                    // A write that fails is reported, and the cleanup below still runs.
+                    try
                     {
-                        if (System.IO.File.Exists(selectedTextFile))
+                        if (!string.IsNullOrEmpty(selectedTextFile))
                         {
-                            string tempTemp = Path.GetTempFileName();
-                            file_write(result, tempTemp);
+                            if (System.IO.File.Exists(selectedTextFile))
+                            {
+                                string tempTemp = Path.GetTempFileName();
+                                file_write(result, tempTemp);
 
-                            System.IO.File.Delete(selectedTextFile);
-                            System.IO.File.Move(tempTemp, selectedTextFile);
-                        } else
-                        {
-                            file_write(result, selectedTextFile);
+                                System.IO.File.Delete(selectedTextFile);
+                                System.IO.File.Move(tempTemp, selectedTextFile);
+                            } else
+                            {
+                                file_write(result, selectedTextFile);
+                            }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        succeed = false;
+                        Global.Log.Error(ex);
+                        ShowCommonErrorDialog(ex.Message);
                     }
                 }
 

@@ -127,19 +127,29 @@ namespace POPCORN
                                                .Replace("!", "!\r\n")
                                                .Replace(".", ".\r\n");
 
-                            if (!String.IsNullOrEmpty(selectedTextFile))
+                            // A write that fails is reported, and the cleanup below still runs.
+                            try
                             {
-                                if (File.Exists(selectedTextFile))
+                                if (!String.IsNullOrEmpty(selectedTextFile))
                                 {
-                                    // Writes to a temp file first, so the existing file is
-                                    // replaced only after the new text is fully written.
-                                    string tempFile = Path.GetTempFileName();
-                                    file_write(result, tempFile);
-                                    File.Delete(selectedTextFile);
-                                    File.Move(tempFile, selectedTextFile);
+                                    if (File.Exists(selectedTextFile))
+                                    {
+                                        // Writes to a temp file first, so the existing file is
+                                        // replaced only after the new text is fully written.
+                                        string tempFile = Path.GetTempFileName();
+                                        file_write(result, tempFile);
+                                        File.Delete(selectedTextFile);
+                                        File.Move(tempFile, selectedTextFile);
+                                    }
+                                    else
+                                        file_write(result, selectedTextFile);
                                 }
-                                else
-                                    file_write(result, selectedTextFile);
+                            }
+                            catch (Exception ex)
+                            {
+                                succeed = false;
+                                Global.Log.Error(ex);
+                                ShowCommonErrorDialog(ex.Message);
                             }
                         }
 

@@ -137,17 +137,27 @@ public partial class SpeechToTextDialog
                     if (!string.IsNullOrEmpty(selectedTextFile))
                     {
                         // If writing the temp file throws, the existing output file is left
-                        // untouched.
-                        if (File.Exists(selectedTextFile))
+                        // untouched. A write that fails is reported, and the cleanup below
+                        // still runs.
+                        try
                         {
-                            string tmp = Path.GetTempFileName();
-                            file_write(result, tmp);
-                            File.Delete(selectedTextFile);
-                            File.Move(tmp, selectedTextFile);
+                            if (File.Exists(selectedTextFile))
+                            {
+                                string tmp = Path.GetTempFileName();
+                                file_write(result, tmp);
+                                File.Delete(selectedTextFile);
+                                File.Move(tmp, selectedTextFile);
+                            }
+                            else
+                            {
+                                file_write(result, selectedTextFile);
+                            }
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            file_write(result, selectedTextFile);
+                            succeed = false;
+                            Global.Log.Error(ex);
+                            ShowCommonErrorDialog(ex.Message);
                         }
                     }
                 }
