@@ -847,9 +847,19 @@ namespace POPCORN
                     if (ofd.ShowDialog() == true)
                     {
                         selectedInputFile = ofd.FileName;
-                        // Every U+FEFF byte order mark is stripped, not just a leading one, so the
-                        // BOM never reaches the service.
-                        inputText = File.ReadAllText(selectedInputFile).Replace("\uFEFF", "");
+                        // A file that can't be read is reported, and the inputs are enabled
+                        // again below.
+                        try
+                        {
+                            // Every U+FEFF byte order mark is stripped, not just a leading one, so
+                            // the BOM never reaches the service.
+                            inputText = File.ReadAllText(selectedInputFile).Replace("\uFEFF", "");
+                        }
+                        catch (Exception ex)
+                        {
+                            Global.Log.Error(ex);
+                            CommonErrorDialog(ex.Message);
+                        }
                     }
 
                     disableInputs = false;

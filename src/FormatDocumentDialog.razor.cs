@@ -178,9 +178,19 @@ namespace POPCORN
                     if (ofd.ShowDialog() == true)
                     {
                         selectedInputFile = ofd.FileName;
-                        var text = System.IO.File.ReadAllText(selectedInputFile);
-                        // Removes U+FEFF characters wherever they appear in the loaded text.
-                        inputText = text.Replace("\uFEFF", "");
+                        // A file that can't be read is reported, and the inputs are enabled
+                        // again below.
+                        try
+                        {
+                            var text = System.IO.File.ReadAllText(selectedInputFile);
+                            // Removes U+FEFF characters wherever they appear in the loaded text.
+                            inputText = text.Replace("\uFEFF", "");
+                        }
+                        catch (Exception ex)
+                        {
+                            Global.Log.Error(ex);
+                            CommonErrorDialog(ex.Message);
+                        }
                     }
                     disableInputs = false;
                 }));
