@@ -1102,7 +1102,7 @@ namespace POPCORN
                 var selEnd = await JS.InvokeAsync<int>("GetSelectionEnd", "inputtextsummary");
                 var selText = Clipboard.GetText();
 
-                if (selStart == selEnd && selStart == 0)
+                if (string.IsNullOrEmpty(inputText))
                 {
                     inputText = selText;
                 }

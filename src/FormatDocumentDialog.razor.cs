@@ -344,11 +344,10 @@ namespace POPCORN
             int selectionStart = await JS.InvokeAsync<int>("GetSelectionStart", "inputtextformat");
             int selectionEnd = await JS.InvokeAsync<int>("GetSelectionEnd", "inputtextformat");
             var clipBoardText = System.Windows.Clipboard.GetText();
-            // With no selection and the caret at 0, the clipboard replaces the whole input.
-            // Otherwise it is inserted after the selection end and the selected text is kept. For
-            // example, "abc" with 1..2 selected and "X" pasted gives "abXc", with the selection
-            // set to 1..3.
-            if (selectionStart == selectionEnd && selectionStart == 0)
+            // An empty input takes the clipboard text as it is. Otherwise it is inserted after
+            // the selection end and the selected text is kept. For example, "abc" with 1..2
+            // selected and "X" pasted gives "abXc", with the selection set to 1..3.
+            if (string.IsNullOrEmpty(inputText))
             {
                 inputText = clipBoardText;
             }
