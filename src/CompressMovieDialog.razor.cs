@@ -798,7 +798,9 @@ namespace POPCORN
             Application.Current.Resources["CompressMovieAudioBitrate"] = audioBitrate;
             Application.Current.Resources["CompressMoviePixelFormat"] = pixelFormat;
 
-            if (SourceMovieFiles.Count > 0)
+            // One source asks about its output; several ask once, listing every output that
+            // exists.
+            if (SourceMovieFiles.Count == 1)
             {
                 foreach (var destFile in DestMovieFiles)
                 {
@@ -1205,9 +1207,10 @@ namespace POPCORN
                 return;
             }
 
-            // The combined video and audio bitrate may not exceed 600 kbps. The defaults, 320 + 48
-            // = 368, pass. 560 + 96 = 656 is rejected.
-            if (Convert.ToInt32(audioBitrate) + Convert.ToInt32(videoBitrate) > 600)
+            // The video bitrate must be a whole number, and the combined video and audio bitrate
+            // may not exceed 600 kbps. The defaults, 320 + 48 = 368, pass. 560 + 96 = 656 is
+            // rejected.
+            if (!int.TryParse(videoBitrate, out int videoKbps) || Convert.ToInt32(audioBitrate) + videoKbps > 600)
             {
                 errorMessage = POPCORN.Properties.Resources.CompressVideoBitrate;
                 return;

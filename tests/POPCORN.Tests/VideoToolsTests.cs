@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Reflection;
 using Xunit;
 
 namespace POPCORN.Tests
@@ -36,6 +37,13 @@ namespace POPCORN.Tests
             Assert.Equal("320", info["width"]);
             Assert.InRange(Convert.ToInt32(info["bit_rate"]), 1, (64 + 48) * 1000);
             Assert.True(Convert.ToInt32(info["bit_rate"]) < Convert.ToInt32(FFMpeg.GetMovieInfo(src)["bit_rate"]));
+
+            // CompressMovieDialog.Valid: a cleared video bitrate is an input error, not an exception.
+            var dialog = new CompressMovieDialog { _selectedPath = src, _selectedFolder = dir };
+            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(CompressMovieDialog).GetField("_videoBitrate", own).SetValue(dialog, "");
+            typeof(CompressMovieDialog).GetMethod("Valid", own).Invoke(dialog, null);
+            Assert.Equal(Properties.Resources.CompressVideoBitrate, typeof(CompressMovieDialog).GetField("errorMessage", own).GetValue(dialog));
         }
 
         [Fact]
