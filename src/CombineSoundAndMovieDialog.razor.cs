@@ -644,6 +644,16 @@ namespace POPCORN
                     Body = POPCORN.Properties.Resources.CommonDeleteDir.Replace("dirname", DestFileName),
                     ConfirmedAction = () =>
                     {
+                        try
+                        {
+                            Directory.Delete(DestFileName, true);
+                        }
+                        catch (Exception e)
+                        {
+                            Global.Log.Error(e);
+                            CommonErrorDialog(e.Message);
+                            return;
+                        }
                         Task.Run(() =>
                         {
                             Do();

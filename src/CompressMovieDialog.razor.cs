@@ -900,6 +900,16 @@ namespace POPCORN
                     Body = POPCORN.Properties.Resources.CommonDeleteDir.Replace("dirname", destPath),
                     ConfirmedAction = () =>
                     {
+                        try
+                        {
+                            Directory.Delete(destPath, true);
+                        }
+                        catch (Exception e)
+                        {
+                            Global.Log.Error(e);
+                            CommonErrorDialog(e.Message);
+                            return;
+                        }
                         Task.Run(() =>
                         {
                             Compress();

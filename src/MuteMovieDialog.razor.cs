@@ -959,7 +959,20 @@ namespace POPCORN
                 confirmDialogYesNo!.Show(new ConfirmDialogProps
                 {
                     Body = Properties.Resources.CommonDeleteDir.Replace("dirname", destFullPath),
-                    ConfirmedAction = () => { Task.Run(() => Do(destFullPath)); }
+                    ConfirmedAction = () =>
+                    {
+                        try
+                        {
+                            Directory.Delete(destFullPath, true);
+                        }
+                        catch (Exception e)
+                        {
+                            Global.Log.Error(e);
+                            CommonErrorDialog(e.Message);
+                            return;
+                        }
+                        Task.Run(() => Do(destFullPath));
+                    }
                 });
                 return;
             }

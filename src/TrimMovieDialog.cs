@@ -1130,7 +1130,20 @@ namespace POPCORN
 					confirmDialogYesNo!.Show(new ConfirmDialogProps
 					{
 						Body = Resources.CommonDeleteDir.Replace("dirname", destinationPath),// フォルダを削除して新たにファイルを作成します。よろしいですか？
-						ConfirmedAction = startTrimAction
+						ConfirmedAction = () =>
+						{
+							try
+							{
+								Directory.Delete(destinationPath, true);
+							}
+							catch (Exception e)
+							{
+								Global.Log.Error(e);
+								CommonErrorDialog(e.Message);
+								return;
+							}
+							startTrimAction();
+						}
 					});
 				}
 				else
