@@ -320,8 +320,8 @@ namespace POPCORN
                 {
                     Port = 587,
                     EnableSsl = true,
-                    Credentials = new NetworkCredential("<SMTP_USER>"
-                                                            , "<SMTP_PASSWORD>"),
+                    Credentials = new NetworkCredential(POPCORN.Properties.Settings.Default.SmtpUser
+                                                            , POPCORN.Properties.Settings.Default.SmtpPassword),
                     Timeout = 60000
                 };
                 //タイムアウト時間を１分に設定

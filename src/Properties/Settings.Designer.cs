@@ -209,5 +209,10 @@ namespace POPCORN.Properties
         public string ScormOutputDirectory { get => (string)this[nameof(ScormOutputDirectory)]; set => this[nameof(ScormOutputDirectory)] = value; }
         [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("False")]
         public bool UploadPublic { get => (bool)this[nameof(UploadPublic)]; set => this[nameof(UploadPublic)] = value; }
+        // The account that sends error reports (App.SendErrorMessageMail), set in the program's config.
+        [System.Configuration.ApplicationScopedSetting, System.Configuration.DefaultSettingValue("<SMTP_USER>")]
+        public string SmtpUser => (string)this[nameof(SmtpUser)];
+        [System.Configuration.ApplicationScopedSetting, System.Configuration.DefaultSettingValue("<SMTP_PASSWORD>")]
+        public string SmtpPassword => (string)this[nameof(SmtpPassword)];
     }
 }
