@@ -679,8 +679,9 @@ namespace POPCORN
                 }
 
             }
-            // The loop also ends when the task faults.
+            // The loop also ends when the task faults, or is cancelled when the token stops a poll.
             if (t.IsFaulted) throw t.Exception.InnerException;
+            if (t.IsCanceled) throw new TaskCanceledException();
 
             // 解凍
             var tmpDownloadedDir = System.IO.Path.Combine(tmpPath, Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(outputFileName)));
