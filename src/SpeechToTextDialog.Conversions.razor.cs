@@ -467,17 +467,7 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        // A write that fails is reported, and the cleanup below still runs.
-                        try
-                        {
-                            result = SaveText(result);
-                        }
-                        catch (Exception ex)
-                        {
-                            succeed = false;
-                            Log.Error(ex);
-                            ShowCommonErrorDialog(ex.Message);
-                        }
+                        succeed = TrySaveText(ref result);
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
@@ -619,17 +609,7 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        // A write that fails is reported, and the cleanup below still runs.
-                        try
-                        {
-                            result = SaveText(result);
-                        }
-                        catch (Exception ex)
-                        {
-                            succeed = false;
-                            Log.Error(ex);
-                            ShowCommonErrorDialog(ex.Message);
-                        }
+                        succeed = TrySaveText(ref result);
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>
@@ -771,17 +751,7 @@ namespace POPCORN
                 {
                     if (succeed)
                     {
-                        // A write that fails is reported, and the cleanup below still runs.
-                        try
-                        {
-                            result = SaveText(result);
-                        }
-                        catch (Exception ex)
-                        {
-                            succeed = false;
-                            Log.Error(ex);
-                            ShowCommonErrorDialog(ex.Message);
-                        }
+                        succeed = TrySaveText(ref result);
                     }
                     MyFile.DeleteDirectory(TempDirName);
                     await Application.Current.Dispatcher.Invoke(async () =>

@@ -114,6 +114,25 @@ namespace POPCORN
         }
 
         /// <summary>
+        /// SaveText for a job's last step: a write that fails (locked file, full disk) is reported
+        /// and gives false, so the job's cleanup after it still runs.
+        /// </summary>
+        private bool TrySaveText(ref string result)
+        {
+            try
+            {
+                result = SaveText(result);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Global.Log.Error(ex);
+                ShowCommonErrorDialog(ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// The end of every job, after the wait dialog has closed (as .SoundToText,
         /// .ImageAndGlossaryBatch, .PdfText and .PdfImageText each had it): the text goes to the
         /// output box, the quota lines are read again and, on success, the completion dialog is
