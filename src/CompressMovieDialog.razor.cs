@@ -902,7 +902,7 @@ namespace POPCORN
                     {
                         try
                         {
-                            Directory.Delete(destPath, true);
+                            MyFile.DeleteDirectory(destPath);
                         }
                         catch (Exception e)
                         {

@@ -304,7 +304,7 @@ namespace POPCORN
                     {
                         try
                         {
-                            Directory.Delete(DestFileName, true);
+                            MyFile.DeleteDirectory(DestFileName);
                         }
                         catch (Exception e)
                         {

@@ -643,7 +643,7 @@ namespace POPCORN
                     {
                         try
                         {
-                            Directory.Delete(DestFileName, true);
+                            MyFile.DeleteDirectory(DestFileName);
                         }
                         catch (Exception e)
                         {

@@ -963,7 +963,7 @@ namespace POPCORN
                     {
                         try
                         {
-                            Directory.Delete(destFullPath, true);
+                            MyFile.DeleteDirectory(destFullPath);
                         }
                         catch (Exception e)
                         {

@@ -936,7 +936,7 @@ namespace POPCORN
                         {
                             try
                             {
-                                Directory.Delete(selectedTextFile, true);
+                                MyFile.DeleteDirectory(selectedTextFile);
                             }
                             catch (Exception e)
                             {

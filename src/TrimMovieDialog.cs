@@ -1134,7 +1134,7 @@ namespace POPCORN
 						{
 							try
 							{
-								Directory.Delete(destinationPath, true);
+								MyFile.DeleteDirectory(destinationPath);
 							}
 							catch (Exception e)
 							{
